@@ -1,0 +1,224 @@
+using System;
+
+// Enums used by the QueryModel
+
+namespace GARRETRA.EG.QueryModel
+{
+	#region JOIN OPERATORS
+	public enum QM_JOINOP
+	{
+		JOINOP_UNKNOWN = 0,
+		JOINOP_EQUAL = 1,
+		JOINOP_NOTEQUAL = 2,
+		JOINOP_GT = 3,
+		JOINOP_LT = 4,
+		JOINOP_GTE = 5,
+		JOINOP_LTE = 6,
+		JOINOP_SOUNDS = 7,
+		JOINOP_CONTAINS,
+	}
+	#endregion
+	
+	#region JOIN TYPES
+	public enum QM_JOINTYPE
+	{
+		JT_UNKNOWN = 0,
+		JT_INNER = 1,
+		JT_OUTERLEFT = 2,
+		JT_OUTERRIGHT = 3,
+		JT_FULL = 4,
+		JT_UNION = 5,
+		JT_NATURAL_INNER = 6,
+		JT_NATURAL_OUTERLEFT = 7,
+		JT_NATURAL_OUTERRIGHT = 8,
+		JT_NATURAL_FULL = 9,
+		JT_CROSS = 10
+	}
+	#endregion
+	
+	
+	#region FILTER OPERATORS
+	public enum OP_TYPE
+	{
+		OPTYPE_NOTSET = 0,
+		OPTYPE_EQUAL = 1,
+		OPTYPE_LT = 2,
+		OPTYPE_LTE = 3,
+		OPTYPE_GT = 4,
+		OPTYPE_GTE = 5,
+		OPTYPE_BETWEEN = 6,
+		OPTYPE_ISNULL = 7,
+		OPTYPE_SOUNDSLIKE = 8,
+		OPTYPE_CONTAINS = 9,
+		OPTYPE_LIKE = 10,
+		OPTYPE_ISMISSING = 11,
+	}
+	#endregion
+	
+	#region LHS, RHS
+	public enum LHS_TYPE
+	{
+		LHS_UNKNOWN = 0,
+		LHS_STRING = 1,
+		LHS_COLUMN = 2,
+		LHS_FUNCTION = 3,
+	}
+
+	public enum RHS_TYPE
+	{
+		RHS_UNKNOWN = 0,
+		RHS_CONSTANT = 1,
+		RHS_COLUMN = 2,
+		RHS_FUNCTION = 3
+	}
+	#endregion
+	
+	#region FILTER TYPES
+	public enum QM_FILTERTYPE
+	{
+		FT_NONE = 0,
+		FT_HAVING = 1,
+		FT_WHERE = 2,
+	}
+	#endregion
+	
+	#region QUERY TYPES
+	public enum QUERY_OP_TYPE
+	{
+		QUERY_OP_DATASET = 0,
+		QUERY_OP_VIEW = 1,
+		QUERY_OP_REPORT = 2,
+		QUERY_OP_GLOBAL = 3,
+	}
+	#endregion
+
+	#region
+	public enum QM_SORTTYPE
+	{
+		SORTTYPE_NOTSET = 0,
+		SORTTYPE_ASCENDING = 1,
+		SORTTYPE_DESCENDING = 2,
+	}
+	#endregion
+	
+	#region QUERY SELECT PHRASE TYPES
+	// Used to determine what type of contents are in the query select
+	// phrase.
+	public enum QUERY_GROUP_STYLE
+	{
+		NO_GROUPING = 0,
+		ALL_COLUMNS = 1,
+		SELECTED_ITEMS = 2,
+	}
+	#endregion
+	
+	#region
+	//	QUERYMODEL PROXY SUPPORT
+	#endregion
+	
+
+	#region CSQLPARM OBJECTS
+	// Using flags - can be combined with '|' or '+'.
+	[Flags]
+	public enum CSQLPARM_FLAGS
+	{
+		CSQLPARM_FLAG_NONE		= 0,
+		CSQLPARM_FLAG_REQUIRED	= 1,
+		CSQLPARM_FLAG_CONSTANT	= 2,
+		CSQLPARM_FLAG_NEWPAGE	= 4,
+		CSQLPARM_FLAG_PASSWORD	= 8,
+		CSQLPARM_FLAG_FROMENV	= 16,
+		CSQLPARM_FLAG_MASK		= 
+			CSQLPARM_FLAG_REQUIRED |CSQLPARM_FLAG_CONSTANT
+			| CSQLPARM_FLAG_NEWPAGE | CSQLPARM_FLAG_PASSWORD
+			|CSQLPARM_FLAG_FROMENV,
+	}
+
+	public enum CSQLPARM_PARAMTYPES
+	{
+		CSQLPARM_PARAMTYPE_STRING = 0,
+		CSQLPARM_PARAMTYPE_NUMBER = 1,
+		CSQLPARM_PARAMTYPE_DISPLAY = 2,
+		CSQLPARM_PARAMTYPE_PICKLIST = 3,
+		CSQLPARM_PARAMTYPE_OPENLIST = 4,
+		CSQLPARM_PARAMTYPE_DATE = 5,
+		CSQLPARM_PARAMTYPE_TIME = 6,
+		CSQLPARM_PARAMTYPE_DATETIME = 7,
+		CSQLPARM_PARAMTYPE_COMMENT = 8,
+		CSQLPARM_PARAMTYPE_SASEXPR = 9,
+		CSQLPARM_PARAMTYPE_MULTILIST = 10,
+	}
+	
+	public enum CSQLPARM_QUOTESTYLES
+	{
+		CSQLPARM_QUOTESTYLE_STRING = 0,
+		CSQLPARM_QUOTESTYLE_NUMBER = 1,
+		CSQLPARM_QUOTESTYLE_NONE = 2,
+		CSQLPARM_QUOTESTYLE_DATE = 3,
+		CSQLPARM_QUOTESTYLE_TIME = 4,
+		CSQLPARM_QUOTESTYLE_DATETIME = 5,
+		CSQLPARM_QUOTESTYLE_EXPRESSION = 6,
+	}
+		
+	public enum CSQLPARM_VALIDATIONTYPES
+	{
+		CSQLPARM_VALIDATIONTYPE_NONE = 0,
+		CSQLPARM_VALIDATIONTYPE_LIST = 1,
+		CSQLPARM_VALIDATIONTYPE_QUERY = 2,
+	}
+	#endregion
+
+	public enum QUERYMODEL_EVENT_TYPE
+	{
+		TABLE_ADDED,
+		TABLE_DELETED,
+		TABLE_ALIAS_CHANGE,
+		OUTPUT_LOCATION_REQUESTED,
+		NEW_TABLE_LOCATION_REQUESTED,
+		TABLE_LOCATION_CHANGED,
+		HAVING_OPTION_ENABLED,
+		HAS_PARAMETERS,
+		COMPUTED_COLUMN_CHANGE,
+		COMPUTED_COLUMN_ADDED,
+		COMPUTED_COLUMN_DELETED,
+		CALCULATION_ALIAS_CHANGED,
+	}
+	public enum QM_RESERVED_ALIAS_NAMES
+	{
+		AS,
+		BOTH,
+		CASE,
+		EXCEPT,
+		FROM,
+		FULL,
+		GROUP,
+		HAVING,
+		INNER,
+		INTERSECT,
+		JOIN,
+		LEFT,
+		ON,
+		ORDER,
+		OUTER,
+		RIGHT,
+		UNION,
+		USER,
+		WHEN,
+		WHERE      
+	}
+
+	public enum QueryModelExceptionType
+	{
+		Not_Set = 0,
+		Too_Many_Tables = 1,
+		Serialization_Error = 2,
+		Server_Not_Set = 3,
+		Server_Not_Valid = 4,
+		External_Error = 5,
+		InputData_Error = 6,
+		DataModel_Error = 7,
+		Cant_Be_View = 8,
+		Cannot_Aggregate = 9,
+		Illegal_Output_Location = 10,
+	}
+}
