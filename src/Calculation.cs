@@ -3,7 +3,6 @@ using System.Xml;
 using System.Globalization;
 using System.Collections;
 using GARRETRA.Shared.AddIns;
-using GARRETRA.Shared.Validate;
 using GARRETRA.Shared;
 using log4net;
 using GARRETRA.EG.QueryModel;

@@ -24,7 +24,6 @@ using GARRETRA.Shared;
 using GARRETRA.Shared.Query;
 using GARRETRA.Shared.AddIns;
 using GARRETRA.Shared.Parameters;
-using GARRETRA.SharedPrompting;
 
 namespace GARRETRA.EG.QueryModel
 {
@@ -3319,7 +3318,7 @@ namespace GARRETRA.EG.QueryModel
 					// column then keeps a usable name.
 					if (strAs == null || strAs.Length == 0)
 					{
-						if (result.RIType == ResultItem.ResultItemType.INPUTCOLUMN)
+						if (result.RIType == ResultItem.ResultItemType.COLUMN)
 						{
 							if (strSingleTerm != null && strSingleTerm.Length > 0)
 							{
@@ -3539,7 +3538,7 @@ namespace GARRETRA.EG.QueryModel
 			bool bBuildTitlesNFootnotes = false;
 			if (m_queryOpType == QUERY_OP_TYPE.QUERY_OP_GLOBAL)
 			{
-				if (m_Opts.QueryOutputType == QueryOutputResultSet.QueryView)
+				if (m_Opts != null && m_Opts.QueryOutputType == QueryOutputResultSet.QueryView)
 				{
 					bBuildTitlesNFootnotes = true;
 				}
@@ -4274,7 +4273,7 @@ namespace GARRETRA.EG.QueryModel
 			string strFormat, int nLength, string strLabel)
 		{
 			StringBuilder strbTerm = new StringBuilder();
-			if (lType == ResultItem.ResultItemType.INPUTCOLUMN)
+			if (lType == ResultItem.ResultItemType.COLUMN)
 			{
 				string tableID = string.Empty;
 				string columnName = strExpr;
@@ -6218,7 +6217,7 @@ namespace GARRETRA.EG.QueryModel
             ArrayList results = m_resultItemList.GetResultItemList();
             foreach (ResultItem r in results)
             {
-                if (r.RIType == ResultItem.ResultItemType.INPUTCOLUMN)
+                if (r.RIType == ResultItem.ResultItemType.COLUMN)
                 {
                     string strExp = r.SQL;
 
@@ -7121,7 +7120,7 @@ namespace GARRETRA.EG.QueryModel
                     #region Add result items names to group list
                     foreach (ResultItem res in results)
                     {
-                        if (res.RIType == ResultItem.ResultItemType.INPUTCOLUMN)
+                        if (res.RIType == ResultItem.ResultItemType.COLUMN)
                         {
                             string tableName = string.Empty;
                             if (res.table != null)

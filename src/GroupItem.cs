@@ -206,7 +206,7 @@ namespace GARRETRA.EG.QueryModel
                         {
                             gi.SetBase(ri.calculation);
                         }
-                        else if (ri.RIType == ResultItem.ResultItemType.VARIABLE)
+                        else if (ri.RIType == ResultItem.ResultItemType.COLUMN)
                         {
                             gi.SetBase(ri.ColumnInfo);
                         }

@@ -4,7 +4,6 @@ using System.Globalization;
 
 using GARRETRA.Shared;
 using GARRETRA.Shared.Query;
-using GARRETRA.Shared.Query.FilterTree;
 
 using GARRETRA.EG.DataAccess;
 using GARRETRA.EG.DataAccess.DataModel;

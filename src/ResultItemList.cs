@@ -330,7 +330,7 @@ namespace GARRETRA.EG.QueryModel
                     bool bPerformTest = true;
                     String strName = string.Empty;
 
-                    if (it.RIType == ResultItem.ResultItemType.BASE)
+                    if (it.RIType == ResultItem.ResultItemType.COLUMN)
                     {
                         strName = it.ColumnName;
                     }
@@ -418,7 +418,7 @@ namespace GARRETRA.EG.QueryModel
             string strTestAlias = strNewAlias;
             // An empty alias on a base column stands for the column name; any other empty alias
             // becomes "Temp".
-            if ((strTestAlias.Length == 0) && (ri.RIType == ResultItem.ResultItemType.BASE))
+            if ((strTestAlias.Length == 0) && (ri.RIType == ResultItem.ResultItemType.COLUMN))
             {
                 strTestAlias = ri.ColumnName;
             }

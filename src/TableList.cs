@@ -1,14 +1,10 @@
 using System;
 using System.Text;
-using System.Windows;
 using System.Xml;
 using System.Collections;
 using GARRETRA.Shared;
-using GARRETRA.Shared.Reporting;
 using GARRETRA.EG.SDS.Model;
 using GARRETRA.EG.DataAccess.DataModel;
-using GARRETRA.Shared.DataAccess.DataModel;
-using EC.Utilities;
 
 namespace GARRETRA.EG.QueryModel
 {
