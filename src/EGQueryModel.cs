@@ -1672,7 +1672,7 @@ namespace GARRETRA.EG.QueryModel
 							bool bStartsWithQuote = returnString.StartsWith(quote, true, CultureInfo.InvariantCulture);
 							// The suffix letter (d, dt or t) follows the column group and its date
 							// subcategory.
-							if (ci.ColGroup == ColumnType.DATETIME || ci.ColGroup == ColumnType.TIME)
+							if (ci.ColGroup == ColumnType.DATETIME || ci.ColGroup == ColumnType.DATE)
 							{
 								if (UtilityFunctions.EGDATEFORMATCAT.DATE == ci.GetDateSubCategory())
 								{
@@ -4214,8 +4214,8 @@ namespace GARRETRA.EG.QueryModel
 				m_groupByCollection.RemoveGroupItems(table);
 				m_orderItemList.DeleteOrderItems(table);
 				m_resultItemList.DeleteResultItems(table);
-				m_whereFilterTree.RemoveNodesUsingTable(table.Alias);
-				m_havingFilterTree.RemoveNodesUsingTable(table.Alias);
+				m_whereFilterTree.RemoveNodesUsingTable(table.CodeName);
+				m_havingFilterTree.RemoveNodesUsingTable(table.CodeName);
 				m_joinList.DeleteJoins(table);
 
 				// make sure to remove group items if there are no longer any 
@@ -7618,8 +7618,8 @@ namespace GARRETRA.EG.QueryModel
         #endregion
         #region Event Handling Code
         /// <summary>
-        /// Filters store table code names, so they are rewritten from the old alias to the new code
-        /// name.
+        /// Filters store table code names, so they are rewritten from the old code name (the old
+        /// alias, or the table name when there was none) to the new code name.
         /// </summary>
         internal void OnTableAliasChanged(object sender, QueryModelEventArgs ea)
         {
@@ -7628,8 +7628,9 @@ namespace GARRETRA.EG.QueryModel
             if (t != null)
             {
                 // filters work off of the code alias names
-                m_whereFilterTree.ChangeTableAlias(ea.OldAlias, t.CodeName, false);
-                m_havingFilterTree.ChangeTableAlias(ea.OldAlias, t.CodeName, false);
+                string oldCodeName = string.IsNullOrEmpty(ea.OldAlias) ? t.TableName : ea.OldAlias;
+                m_whereFilterTree.ChangeTableAlias(oldCodeName, t.CodeName, false);
+                m_havingFilterTree.ChangeTableAlias(oldCodeName, t.CodeName, false);
             }
         }
 
