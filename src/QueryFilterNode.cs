@@ -950,9 +950,10 @@ namespace GARRETRA.EG.QueryModel
             // of the filter box, and we don't want that here.
             string[] sa = strExpUpper.Split(new string[]{" OR ", " AND "}, StringSplitOptions.None); 
 
-            // A column node is built only when a column name is known and the expression holds a
-            // single condition. Otherwise the whole text becomes an expression node with type TBD.
-            if (m_strColName != null && m_strColName.Length > 0 && sa.Length == 1)
+            // A column node is built only when its table and column name are known and the
+            // expression holds a single condition. Otherwise the whole text becomes an expression
+            // node with type TBD.
+            if (m_Table != null && m_strColName != null && m_strColName.Length > 0 && sa.Length == 1)
             {
                 selNode = new FilterNode(tree, m_Table.CodeName, m_strColName, GetFilterDataType(m_colType));
 
