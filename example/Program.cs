@@ -5,6 +5,7 @@ using GARRETRA.EG.DataAccess.DataModel;
 using GARRETRA.EG.QueryModel;
 using GARRETRA.EG.SDS.Model;
 using GARRETRA.Shared;
+using GARRETRA.Shared.Query;
 
 Server server = Broker.Instance.Root.AddServer(Server.DefaultServerName);
 LibraryMember cars = server.AddLibrary("SALES", "Sales", "V9").AddTable("CARS",
@@ -20,5 +21,9 @@ Table table = query.AddTable(new InputData(new DataSourceManager(Server.DefaultS
 query.AddResultItem(table, "Make", string.Empty, 0);
 query.AddResultItem(table, "Price", string.Empty, 0);
 query.AddOrderItem(table, "Price", 1, QM_SORTTYPE.SORTTYPE_DESCENDING);
+FilterNode filter = query.CreateNewFilter(query.WhereTree, table.GetColumnInfo("Price"));
+filter.OperatorString = ">";
+new FilterRightHandSideItem(new FilterRightHandSide(filter)).SetExpression("20000");
+query.WhereTree.AddAnd(filter);
 query.SetOutputLocation("WORK", "CAR_PRICES");
 Console.WriteLine(query.GetSubmitString(true));
