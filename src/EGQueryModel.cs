@@ -3528,8 +3528,8 @@ namespace GARRETRA.EG.QueryModel
 
         /// <summary>
         /// Titles and footnotes are written only for report output, or for global output when the
-        /// options choose QueryView. A blank line follows the titles only when there are no
-        /// footnotes.
+        /// options choose the HTML result set (a report). A blank line follows the titles only when
+        /// there are no footnotes.
         /// </summary>
         private string GetBeforeProcStatement()
 		{
@@ -3538,7 +3538,7 @@ namespace GARRETRA.EG.QueryModel
 			bool bBuildTitlesNFootnotes = false;
 			if (m_queryOpType == QUERY_OP_TYPE.QUERY_OP_GLOBAL)
 			{
-				if (m_Opts != null && m_Opts.QueryOutputType == QueryOutputResultSet.QueryView)
+				if (m_Opts != null && m_Opts.QueryOutputType == QueryOutputResultSet.QueryHTMLResultSet)
 				{
 					bBuildTitlesNFootnotes = true;
 				}
@@ -4079,7 +4079,7 @@ namespace GARRETRA.EG.QueryModel
                     if (qminfo.DBOptions != null)
                     {
                         String str = qminfo.DBOptions;
-                        string pattern = "[^ ].*'|[^ ].*\"|[^ ].*[^ ]";
+                        string pattern = "[^ ]+?'[^']*'|[^ ]+?\"[^\"]*\"|[^ ]+";
                         string databaseDriverInformation = string.Empty;
 
                         Regex r = new Regex(pattern);
@@ -4091,6 +4091,7 @@ namespace GARRETRA.EG.QueryModel
                             bool isASpace = false;
                             foreach (Group mg in mc)
                             {
+                                // Each option is one match (a quoted value may hold spaces).
                                 // Matches starting with "schema" (any case) are left out and the
                                 // rest are joined with single spaces. E.g. options "schema=dbo"
                                 // alone contribute nothing.
@@ -5431,8 +5432,9 @@ namespace GARRETRA.EG.QueryModel
             string strObs = string.Format(" INOBS={0} OUTOBS={1}",
                 PreviewInObs, PreviewOutObs);
 
+            // Preview rows come back for display, so the select is never the in-database form.
             bool keepResultsInDatabase = DetermineIfKeepResultsInDatabase();
-            string strSelectStatement = GetSelectStatement(keepResultsInDatabase);
+            string strSelectStatement = GetSelectStatement(false);
 
             StringBuilder strbSubmit = new StringBuilder();
             string strAssignStatement = m_tableList.AssignLibCode;
@@ -5989,9 +5991,9 @@ namespace GARRETRA.EG.QueryModel
             DataSourceManager dsm = null;
 
             bool keepResultsInDatabase = DetermineIfKeepResultsInDatabase();
-            // Also updates m_bUseExplicitAndExecute as a side effect. The statement keeps its
-            // trailing semicolon.
-            string strSQL = GetSelectStatement(keepResultsInDatabase).Trim();
+            // Also updates m_bUseExplicitAndExecute as a side effect. The rows come back, so the
+            // select is never the in-database form, and it keeps its trailing semicolon.
+            string strSQL = GetSelectStatement(false).Trim();
 
             DNADecoder decoder = new DNADecoder(DNADecoder.eTypes.TaskData, "Query", 1);
 
