@@ -237,17 +237,16 @@ namespace GARRETRA.Shared
         }
 
         /// <summary>
-        /// A name literal is wrapped in %NRBQUOTE(...) so its quotes and special characters
-        /// survive inside a macro call; a valid name needs no mask.
+        /// A name literal, whether given as one or made here, is wrapped in %NRBQUOTE(...) so its
+        /// quotes and special characters survive inside a macro call; a valid name needs no mask.
         /// </summary>
         public static string MaskGARRETRAValidExtendedLiteral(string name)
         {
-            string literal = GARRETRAValidExtendedLiteral(name);
-            if (literal == name)
+            if (string.IsNullOrEmpty(name) || IsValidName(name))
             {
                 return name;
             }
-            return string.Format("%NRBQUOTE({0})", literal);
+            return string.Format("%NRBQUOTE({0})", GARRETRAValidExtendedLiteral(StripLiteralSyntax(name)));
         }
 
         /// <summary>
