@@ -174,7 +174,7 @@ namespace GARRETRA.EG.QueryModel
 			return t;
 		}
 		
-		// Check to see if the new alias is OK, i.e., not already being used as a display name
+		// Check to see if the new alias is OK, i.e., not already being used as an alias
 		// by any other table in the query.
 		public bool CanUseAlias(Table t, string strNewAlias)
 		{
@@ -184,7 +184,7 @@ namespace GARRETRA.EG.QueryModel
 			{
 				if (tTemp != t)
 				{
-					string strTempDisplayName = tTemp.DisplayName.ToLower();
+					string strTempDisplayName = tTemp.Alias.ToLower();
 					string strTempAlias = strNewAlias.ToLower();
 					
 					if (strTempDisplayName == strTempAlias)
