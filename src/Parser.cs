@@ -28,7 +28,7 @@ namespace GARRETRA.EG.QueryModel
                 //    ((sum(weight))/(avg(height)))
                 SubjectString = RemoveOuterParenthesis(SubjectString);
                 //now that we have the formula remove anything inside quote
-                SubjectString = Regex.Replace(SubjectString, "'.?'n|\".+?\"n", "_", RegexOptions.IgnoreCase);
+                SubjectString = Regex.Replace(SubjectString, "'.+?'n|\".+?\"n", "_", RegexOptions.IgnoreCase);
 
                 var bFound = false;
                 var strRegEx = string.Empty;
@@ -57,7 +57,7 @@ namespace GARRETRA.EG.QueryModel
                 //    (sum(weight)/avg(height))&sum(test), 1 yes
                 //    ((sum(weight)))&sum(test)
                 SubjectString = RemoveOuterParenthesis(SubjectString);
-                SubjectString = Regex.Replace(SubjectString, "'.?'n|\".+?\"n", "_", RegexOptions.IgnoreCase);
+                SubjectString = Regex.Replace(SubjectString, "'.+?'n|\".+?\"n", "_", RegexOptions.IgnoreCase);
 
                 var bFound = false;
                 var strRegEx = string.Empty;
