@@ -354,15 +354,13 @@ namespace GARRETRA.EG.QueryModel
             {
                 try
                 {
-                    // nPos is the index after the join has been taken out; a value out of range
-                    // throws inside Insert and returns false.
+                    // nPos is the index after the join has been taken out; a position past the
+                    // end (the count, which the query model allows) puts it last.
                     var nPosOld = m_lstJoins.IndexOf(join);
                     if (nPosOld != nPos)
                     {
-                        // When that Insert throws, the join has already been removed and is not
-                        // put back.
                         m_lstJoins.RemoveAt(nPosOld);
-                        m_lstJoins.Insert(nPos, join);
+                        m_lstJoins.Insert(Math.Min(nPos, m_lstJoins.Count), join);
                     }
                     bRet = true;
                 }
