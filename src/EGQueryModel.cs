@@ -2384,12 +2384,12 @@ namespace GARRETRA.EG.QueryModel
 					ArrayList list1 = (ArrayList)bigTables[bigJoinsNdx1];
 					ArrayList list2 = (ArrayList)bigTables[bigJoinsNdx2];
 
-					list1.Add(list2);
+					list1.AddRange(list2);
 
 					bigTables.RemoveAt(bigJoinsNdx1);
 					bigTables.Insert(bigJoinsNdx1, list1);
 
-					bigJoins.Insert(joinStringNdx1, newJoinStr.ToString());
+					bigJoins[joinStringNdx1] = newJoinStr.ToString();
 
 					bigTables.RemoveAt(bigJoinsNdx2);
 					bigJoins.RemoveAt(joinStringNdx2);
@@ -2653,12 +2653,12 @@ namespace GARRETRA.EG.QueryModel
 					ArrayList list1 = (ArrayList)bigTables[bigJoinsNdx1];
 					ArrayList list2 = (ArrayList)bigTables[bigJoinsNdx2];
 
-					list1.Add(list2);
+					list1.AddRange(list2);
 
 					bigTables.RemoveAt(bigJoinsNdx1);
 					bigTables.Insert(bigJoinsNdx1, list1);
 
-					bigJoins.Insert(joinStringNdx1, newJoinStr.ToString());
+					bigJoins[joinStringNdx1] = newJoinStr.ToString();
 
 					bigTables.RemoveAt(bigJoinsNdx2);
 					bigJoins.RemoveAt(joinStringNdx2);
