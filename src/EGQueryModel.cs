@@ -6540,6 +6540,8 @@ namespace GARRETRA.EG.QueryModel
                 {
                     m_calculations.Remove(calc);
 
+                    // Group items on its result item become calculation items, removed below.
+                    m_groupByCollection.DeleteResultItem(CalculationResultItem(calc));
                     m_resultItemList.DeleteResultItems(calc);
                     m_orderItemList.DeleteOrderItems(calc);
                     m_groupByCollection.DeleteCalculation(calc);
