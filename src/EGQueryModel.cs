@@ -7438,7 +7438,7 @@ namespace GARRETRA.EG.QueryModel
 
             // Attached before MakeAggregate so any OnCalculationAdded raised by it is received.
             ri.OnCalculationAdded += new ResultItem.CalculationAddedHandler(OnCalculationAdded);
-            ri.MakeAggregate(strFN, ci.ColGroup);
+            ri.MakeAggregate(NextDefaultCalculationName, NextDefaultCalculationAlias, strFN, ci.ColGroup);
 
             m_resultItemList.AddResultItem(ri);
 
@@ -7475,10 +7475,11 @@ namespace GARRETRA.EG.QueryModel
         {
             // when adding a result item, we have to create a calc to put in it for now
             SQLExpression sqlexp = new SQLExpression();
-            sqlexp.SetSQLXLHSType(LHS_TYPE.LHS_UNKNOWN, ColumnType.UNKNOWN);
+            sqlexp.SetSQLXLHSType(LHS_TYPE.LHS_STRING, ColumnType.UNKNOWN);
             sqlexp.SQLXLHSString = expression;
 
             Calculation calc = new Calculation(alias, name, sqlexp, this);
+            AddCalculation(calc);
             ResultItem ri = new ResultItem(calc, this);
             AddResultItem(ri);
             return ri;
