@@ -2384,12 +2384,12 @@ namespace GARRETRA.EG.QueryModel
 					ArrayList list1 = (ArrayList)bigTables[bigJoinsNdx1];
 					ArrayList list2 = (ArrayList)bigTables[bigJoinsNdx2];
 
-					list1.Add(list2);
+					list1.AddRange(list2);
 
 					bigTables.RemoveAt(bigJoinsNdx1);
 					bigTables.Insert(bigJoinsNdx1, list1);
 
-					bigJoins.Insert(joinStringNdx1, newJoinStr.ToString());
+					bigJoins[joinStringNdx1] = newJoinStr.ToString();
 
 					bigTables.RemoveAt(bigJoinsNdx2);
 					bigJoins.RemoveAt(joinStringNdx2);
@@ -2653,12 +2653,12 @@ namespace GARRETRA.EG.QueryModel
 					ArrayList list1 = (ArrayList)bigTables[bigJoinsNdx1];
 					ArrayList list2 = (ArrayList)bigTables[bigJoinsNdx2];
 
-					list1.Add(list2);
+					list1.AddRange(list2);
 
 					bigTables.RemoveAt(bigJoinsNdx1);
 					bigTables.Insert(bigJoinsNdx1, list1);
 
-					bigJoins.Insert(joinStringNdx1, newJoinStr.ToString());
+					bigJoins[joinStringNdx1] = newJoinStr.ToString();
 
 					bigTables.RemoveAt(bigJoinsNdx2);
 					bigJoins.RemoveAt(joinStringNdx2);
@@ -6542,6 +6542,8 @@ namespace GARRETRA.EG.QueryModel
                 {
                     m_calculations.Remove(calc);
 
+                    // Group items on its result item become calculation items, removed below.
+                    m_groupByCollection.DeleteResultItem(CalculationResultItem(calc));
                     m_resultItemList.DeleteResultItems(calc);
                     m_orderItemList.DeleteOrderItems(calc);
                     m_groupByCollection.DeleteCalculation(calc);
@@ -7438,7 +7440,7 @@ namespace GARRETRA.EG.QueryModel
 
             // Attached before MakeAggregate so any OnCalculationAdded raised by it is received.
             ri.OnCalculationAdded += new ResultItem.CalculationAddedHandler(OnCalculationAdded);
-            ri.MakeAggregate(strFN, ci.ColGroup);
+            ri.MakeAggregate(NextDefaultCalculationName, NextDefaultCalculationAlias, strFN, ci.ColGroup);
 
             m_resultItemList.AddResultItem(ri);
 
@@ -7475,10 +7477,11 @@ namespace GARRETRA.EG.QueryModel
         {
             // when adding a result item, we have to create a calc to put in it for now
             SQLExpression sqlexp = new SQLExpression();
-            sqlexp.SetSQLXLHSType(LHS_TYPE.LHS_UNKNOWN, ColumnType.UNKNOWN);
+            sqlexp.SetSQLXLHSType(LHS_TYPE.LHS_STRING, ColumnType.UNKNOWN);
             sqlexp.SQLXLHSString = expression;
 
             Calculation calc = new Calculation(alias, name, sqlexp, this);
+            AddCalculation(calc);
             ResultItem ri = new ResultItem(calc, this);
             AddResultItem(ri);
             return ri;
