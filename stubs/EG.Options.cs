@@ -22,7 +22,7 @@ namespace GARRETRA.EG.Options
         public long AliasLength { get; set; } = 32;
         public string OutputDataLibraryList { get; set; } = string.Empty;
         public bool QueryAutoColumnValuesToGARRETRAValues { get; set; }
-        public bool QueryAutoApplySummaryFormats { get; set; }
+        public bool QueryAutoApplySummaryFormats { get; set; } = true;
         public bool QueryAutoAddColumnsToResultSet { get; set; }
         public QueryOutputResultSet QueryOutputType { get; set; }
         public string TaskDefaultTitle { get; set; } = string.Empty;
