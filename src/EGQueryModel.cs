@@ -638,7 +638,7 @@ namespace GARRETRA.EG.QueryModel
 						// Each calculation that fails is skipped on its own, and the ones that
 						// load are kept.
 						Calculation calc = new Calculation(xCalculation, this, ProjectFileVersion, egVersion);
-						m_calculations.Add(calc);
+						AddCalculation(calc, false);
 					}
 					catch (Exception ex)
 					{
