@@ -1863,17 +1863,9 @@ namespace GARRETRA.EG.QueryModel
                 retVal = qi.GetDistinctValues(nStartAt, nNumValsToGet);
                 if (retVal == null || retVal.Length < nNumValsToGet)
                 {
-                    int nStart = nStartAt;
-                    int nNumToGet = nNumValsToGet;
-                    
-                    if (retVal != null)
-                    {
-                        // When part of the range is cached, fetching restarts at the end of the
-                        // cached part. This offset is relative to nStartAt, so it lines up with
-                        // the cache only for a start of 0.
-                        nStart = retVal.Length;
-                        nNumToGet = nNumValsToGet - nStart;
-                    }
+                    // Fetching goes on from the end of the cache up to the end of the range.
+                    int nStart = qi.RetrievedValueCount;
+                    int nNumToGet = nStartAt + nNumValsToGet - nStart;
 
                     QMColumnValue[] moreVals = GetDistinctValues(qi, nStart, nNumToGet, nMaxValsToGet);
                     if (moreVals != null)
