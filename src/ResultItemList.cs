@@ -315,9 +315,9 @@ namespace GARRETRA.EG.QueryModel
         }
 
         /// <summary>
-        /// Returns false as soon as a column used from curTable also exists in newTable with a
-        /// different ColGroup; columns missing from either table, and items bound to another table,
-        /// do not block the change.
+        /// Returns false as soon as a column used from curTable is missing from newTable or has a
+        /// different ColGroup there; columns missing from curTable, and items bound to another
+        /// table, do not block the change.
         /// </summary>
         internal bool CanChangeTable(Table curTable, Table newTable)
         {
@@ -376,6 +376,7 @@ namespace GARRETRA.EG.QueryModel
                             }
 
                             QMColumnInfo cNew = newTable.GetColumnInfo(strName);
+                            bRes = (cNew != null);
                             if (cNew != null)
                             {
                                 QMColumnInfo cPrev = curTable.GetColumnInfo(strName);
