@@ -582,13 +582,14 @@ namespace GARRETRA.EG.QueryModel
             }
         }
         /// <summary>
-        /// Does nothing unless the item is a column. The cached m_Base is kept, so Base still
-        /// returns the old column object if it was loaded before.
+        /// Does nothing unless the item is a column. The cached m_Base is dropped, so Base looks
+        /// up the new column.
         /// </summary>
         internal void ReplaceColumn(Table table, string column)
         {
             if (m_Type == GroupType.COLUMN)
             {
+                m_Base = null;
                 m_Table = table;
                 m_strColName = column;
             }
