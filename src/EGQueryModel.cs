@@ -7440,7 +7440,10 @@ namespace GARRETRA.EG.QueryModel
 
             // Attached before MakeAggregate so any OnCalculationAdded raised by it is received.
             ri.OnCalculationAdded += new ResultItem.CalculationAddedHandler(OnCalculationAdded);
-            ri.MakeAggregate(NextDefaultCalculationName, NextDefaultCalculationAlias, strFN, ci.ColGroup);
+            // The default alias of an aggregate is "<FUNCTION>_OF_<column>" (see
+            // HasCalculationAliasBeenRenamed), made unique among the result items.
+            string strAlias = GetNextResultItemAlias(string.Format("{0}_OF_{1}", strFN, ci.Name));
+            ri.MakeAggregate(GetNextCalculationName(strAlias), strAlias, strFN, ci.ColGroup);
 
             m_resultItemList.AddResultItem(ri);
 

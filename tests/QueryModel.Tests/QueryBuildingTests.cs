@@ -134,6 +134,7 @@ namespace QueryModel.Tests
             Assert.Equal("Make1", make2.Alias);
             Assert.Equal("Make2", query.GetNextResultItemAlias("Make"));
             Assert.Equal(ResultItem.ResultItemType.AGGREGATE, sum.RIType);
+            Assert.Equal("SUM_OF_Price", sum.Alias);
             Assert.Contains(twice.calculation, query.Calculations);
             Assert.Contains(sum.calculation, query.Calculations);
             string code = Code(query);
