@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Xml;
 using GARRETRA.EG.DataAccess.DataModel;
 using GARRETRA.EG.QueryModel;
 using GARRETRA.EG.SDS.Model;
@@ -54,6 +57,36 @@ namespace QueryModel.Tests
             EGQueryModel query = new EGQueryModel();
             cars = query.AddTable(Input("CARS"));
             return query;
+        }
+
+        /// <summary>
+        /// The QueryModel element as the host writes it, inside its project element.
+        /// </summary>
+        public static string Save(EGQueryModel query)
+        {
+            StringWriter text = new StringWriter();
+            XmlTextWriter writer = new XmlTextWriter(text);
+            writer.WriteStartElement("Project");
+            query.WriteSerializationString(writer);
+            writer.WriteEndElement();
+            writer.Flush();
+            return text.ToString();
+        }
+
+        /// <summary>
+        /// Reads a project element back; the host hands each table its input data by DataID.
+        /// </summary>
+        public static EGQueryModel Load(string xml, double version, params ICanBeInputData[] inputs)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(xml);
+            return new EGQueryModel(doc.DocumentElement, version, tables =>
+            {
+                foreach (Table t in tables)
+                {
+                    t.InputData = inputs.FirstOrDefault(i => i.ID == t.DataID);
+                }
+            }, new Version(8, 1));
         }
     }
 }

@@ -53,36 +53,6 @@ namespace QueryModel.Tests
             return item;
         }
 
-        private static Calculation AddCalculation(EGQueryModel query, string expression, string alias)
-        {
-            SQLExpression exp = new SQLExpression();
-            exp.SetSQLXLHSType(LHS_TYPE.LHS_STRING, ColumnType.Numeric);
-            exp.SQLXLHSString = expression;
-            Calculation calc = new Calculation(alias, alias, exp, query);
-            query.AddCalculation(calc);
-            query.AddResultItem(new ResultItem(calc, query));
-            return calc;
-        }
-
-        private static string Save(EGQueryModel query)
-        {
-            StringWriter text = new StringWriter();
-            XmlTextWriter writer = new XmlTextWriter(text);
-            writer.WriteStartElement("Task");
-            query.WriteSerializationString(writer);
-            writer.WriteEndElement();
-            writer.Flush();
-            return text.ToString();
-        }
-
-        private static EGQueryModel Load(string xml, double version)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(xml);
-            return new EGQueryModel(doc.DocumentElement, version,
-                tables => tables.ForEach(t => t.InputData = Catalog.Input("CARS")), new Version(8, 1));
-        }
-
         [Fact]
         public void WhereAndHavingFiltersGoIntoTheSubmitString()
         {
@@ -206,10 +176,10 @@ namespace QueryModel.Tests
                 }
                 filters += OldFilter(cars.ID, i + 1, linkElements, "t1.Make = '" + makes[i] + "'", "Make");
             }
-            string xml = Save(query).Replace("<WhereFilters />",
+            string xml = Catalog.Save(query).Replace("<WhereFilters />",
                 "<WhereFilters><FilterRoot>" + OldID(1) + "</FilterRoot>" + filters + "</WhereFilters>");
 
-            EGQueryModel loaded = Load(xml, 3);
+            EGQueryModel loaded = Catalog.Load(xml, 3, cars.InputData);
             loaded.SetOutputLocation("WORK", "CARS_OUT");
 
             Assert.Contains("WHERE " + where + ";", loaded.GetSubmitString(true));
@@ -221,12 +191,12 @@ namespace QueryModel.Tests
         {
             Table cars;
             EGQueryModel query = Catalog.CarsQuery(out cars);
-            string xml = Save(query).Replace("<WhereFilters />", "<WhereFilters><FilterRoot>" + OldID(1) + "</FilterRoot>"
+            string xml = Catalog.Save(query).Replace("<WhereFilters />", "<WhereFilters><FilterRoot>" + OldID(1) + "</FilterRoot>"
                 + OldFilter(null, 1, "<RightAnd>" + OldID(2) + "</RightAnd>", "Twice &gt; 5", "Twice")
                 + OldFilter(cars.ID, 2, "<LeftAnd>" + OldID(1) + "</LeftAnd>", "t1.Make = 'Volvo'", "Make")
                 + "</WhereFilters>");
 
-            Assert.Equal("Twice > 5 AND t1.Make = 'Volvo'", Load(xml, 3).GetFilterString(true));
+            Assert.Equal("Twice > 5 AND t1.Make = 'Volvo'", Catalog.Load(xml, 3, cars.InputData).GetFilterString(true));
         }
 
         [Fact]
@@ -251,7 +221,7 @@ namespace QueryModel.Tests
             OnlyItem(having, "MIN_OF_Price", RHSType.CALCULATION);
             query.HavingTree.AddAnd(having);
 
-            EGQueryModel loaded = Load(Save(query), 4.2);
+            EGQueryModel loaded = Catalog.Load(Catalog.Save(query), 4.2, cars.InputData);
 
             Assert.Equal("t1.Make IN ('Volvo', 'Saab') OR (t1.Price > 20000 AND t1.Price < 30000)", loaded.GetFilterString(true));
             Assert.Equal("(CALCULATED AVG_OF_Price) > (CALCULATED MIN_OF_Price)", loaded.GetFilterString(false));
@@ -283,7 +253,7 @@ namespace QueryModel.Tests
             Table cars;
             EGQueryModel query = Catalog.CarsQuery(out cars);
             query.ChangeTableAlias(cars, alias);
-            Calculation twice = AddCalculation(query, cars.CodeName + ".Price * 2", "Twice");
+            Calculation twice = query.AddResultItem(cars.CodeName + ".Price * 2", "Twice", "Twice").calculation;
             query.WhereTree.AddAnd(WithValues(query.CreateNewFilter(query.WhereTree, twice), ">", "40000"));
             query.WhereTree.AddAnd(Filter(query, query.WhereTree, cars, "Make", "=", "Volvo"));
             query.HavingTree.AddAnd(Filter(query, query.HavingTree, cars, "Price", ">", "20000"));
@@ -300,7 +270,7 @@ namespace QueryModel.Tests
         {
             Table cars;
             EGQueryModel query = Catalog.CarsQuery(out cars);
-            Calculation twice = AddCalculation(query, "t1.Price * 2", "Twice");
+            Calculation twice = query.AddResultItem("t1.Price * 2", "Twice", "Twice").calculation;
             query.WhereTree.AddAnd(Filter(query, query.WhereTree, cars, "Make", "=", "Volvo"));
             query.HavingTree.AddAnd(WithValues(query.CreateNewFilter(query.HavingTree, twice), ">", "40000"));
 

@@ -18,37 +18,6 @@ namespace QueryModel.Tests
     /// </summary>
     public class PersistenceAndDataTests
     {
-        private static readonly Version EGVersion = new Version(8, 1);
-
-        /// <summary>
-        /// The QueryModel element as the host writes it, inside its project element.
-        /// </summary>
-        private static string Save(EGQueryModel query)
-        {
-            StringWriter text = new StringWriter();
-            XmlTextWriter writer = new XmlTextWriter(text);
-            writer.WriteStartElement("Project");
-            query.WriteSerializationString(writer);
-            writer.WriteEndElement();
-            writer.Flush();
-            return text.ToString();
-        }
-
-        /// <summary>
-        /// Reads a project element back; the host hands each table its input data by DataID.
-        /// </summary>
-        private static EGQueryModel Load(string xml, double version, params ICanBeInputData[] inputs)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(xml);
-            return new EGQueryModel(doc.DocumentElement, version, tables =>
-            {
-                foreach (Table t in tables)
-                {
-                    t.InputData = inputs.FirstOrDefault(i => i.ID == t.DataID);
-                }
-            }, EGVersion);
-        }
 
         private static FilterNode AddFilter(FilterTree tree, FilterNode node, string op, string value, bool quotes)
         {
@@ -58,17 +27,6 @@ namespace QueryModel.Tests
             item.AddQuotes = quotes;
             tree.AddAnd(node);
             return node;
-        }
-
-        private static Calculation AddExpression(EGQueryModel query, string alias, string expression)
-        {
-            SQLExpression exp = new SQLExpression();
-            exp.SetSQLXLHSType(LHS_TYPE.LHS_STRING, ColumnType.Numeric);
-            exp.SQLXLHSString = expression;
-            Calculation calc = new Calculation(alias, alias, exp, query);
-            query.AddCalculation(calc);
-            query.AddResultItem(new ResultItem(calc, query));
-            return calc;
         }
 
         private static ResultItem AddSum(EGQueryModel query, Table table, string column, string alias)
@@ -114,7 +72,7 @@ namespace QueryModel.Tests
             ResultItem city = query.AddResultItem(dealers, "City", string.Empty, 0);
             city.Label = "Dealer city";
             city.LabelModified = true;
-            Calculation gross = AddExpression(query, "Gross", "t1.Price * 1.25");
+            Calculation gross = query.AddResultItem("t1.Price * 1.25", "Gross", "Gross").calculation;
             gross.Format = "DOLLAR12.2";
             gross.Label = "Gross price";
             ResultItem total = AddSum(query, cars, "Price", "Total");
@@ -146,7 +104,7 @@ namespace QueryModel.Tests
             string report = query.GetSubmitString(false);
             string table = query.GetSubmitString(true);
 
-            EGQueryModel loaded = Load(Save(query), 8.1, carsIn, dealersIn);
+            EGQueryModel loaded = Catalog.Load(Catalog.Save(query), 8.1, carsIn, dealersIn);
 
             Assert.False(loaded.HasSerializationError, loaded.SerializationErrors);
             Assert.Same(carsIn, loaded.GetTableList()[0].InputData);
@@ -186,8 +144,8 @@ namespace QueryModel.Tests
             }
             string code = query.GetSubmitString(true);
 
-            string xml = Save(query);
-            EGQueryModel loaded = Load(xml, 8.1, emp);
+            string xml = Catalog.Save(query);
+            EGQueryModel loaded = Catalog.Load(xml, 8.1, emp);
 
             Assert.DoesNotContain("tiger", xml);
             Assert.Contains("CONNECT TO ORACLE as con1", code);
@@ -201,15 +159,15 @@ namespace QueryModel.Tests
             InputData carsIn, dealersIn;
             EGQueryModel query = FilteredQuery(out carsIn, out dealersIn);
             string code = query.GetSubmitString(true);
-            string broken = Save(query).Replace("<Type>COLUMN</Type>", "<Type>NoSuchType</Type>");
+            string broken = Catalog.Save(query).Replace("<Type>COLUMN</Type>", "<Type>NoSuchType</Type>");
 
-            EGQueryModel loaded = Load(broken, 8.1, carsIn, dealersIn);
+            EGQueryModel loaded = Catalog.Load(broken, 8.1, carsIn, dealersIn);
 
             Assert.True(loaded.HasSerializationError);
             Assert.Contains("Where Tree", loaded.SerializationErrors);
             Assert.Equal(code.Replace("      WHERE t1.Make = 'Volvo'" + Environment.NewLine, string.Empty), loaded.GetSubmitString(true));
 
-            QueryModelException refused = Assert.Throws<QueryModelException>(() => Load("<Project><Other /></Project>", 8.1));
+            QueryModelException refused = Assert.Throws<QueryModelException>(() => Catalog.Load("<Project><Other /></Project>", 8.1));
             Assert.Equal(QueryModelExceptionType.Serialization_Error, refused.Type);
         }
 
@@ -218,14 +176,14 @@ namespace QueryModel.Tests
         {
             InputData carsIn, dealersIn;
             EGQueryModel query = FilteredQuery(out carsIn, out dealersIn);
-            EGQueryModel loaded = Load(Save(query), 8.1, carsIn, dealersIn);
+            EGQueryModel loaded = Catalog.Load(Catalog.Save(query), 8.1, carsIn, dealersIn);
 
             query.GetCalculationFromAlias("Total").Alias = "Sum1";
             loaded.GetCalculationFromAlias("Total").Alias = "Sum1";
 
             Assert.True(loaded.HavingTree.IsCalculationUsed("Sum1"));
             Assert.Equal(query.GetSubmitString(true), loaded.GetSubmitString(true));
-            Assert.Throws<ArgumentException>(() => AddExpression(loaded, "Other", "1").Alias = "Sum1");
+            Assert.Throws<ArgumentException>(() => loaded.AddResultItem("1", "Other", "Other").calculation.Alias = "Sum1");
         }
 
         [Fact]
@@ -251,7 +209,7 @@ namespace QueryModel.Tests
                 + "<ParameterType>CSQLPARM_PARAMTYPE_NUMBER</ParameterType><QuoteStyle>CSQLPARM_QUOTESTYLE_NUMBER</QuoteStyle>"
                 + "</Parameter></Parameters></QueryModel></Project>";
 
-            EGQueryModel v3 = Load(xml, 3.0, carsIn);
+            EGQueryModel v3 = Catalog.Load(xml, 3.0, carsIn);
 
             Assert.False(v3.HasSerializationError, v3.SerializationErrors);
             Assert.Contains("SELECT t1.Make" + Environment.NewLine + "      FROM SALES.CARS t1" + Environment.NewLine
@@ -267,7 +225,7 @@ namespace QueryModel.Tests
 
             // From version 4 on the Parameters element is not read, and a 4.1 file counts as
             // migrated when it does not say otherwise.
-            EGQueryModel v41 = Load(xml.Replace("<Server>", "<AutoGenGroupBy>True</AutoGenGroupBy><Server>"), 4.1, carsIn);
+            EGQueryModel v41 = Catalog.Load(xml.Replace("<Server>", "<AutoGenGroupBy>True</AutoGenGroupBy><Server>"), 4.1, carsIn);
             Assert.Null(v41.OldParameterList);
             Assert.True(v41.MigratedFrom41);
             Assert.True(v41.AutoGenerateGroupBy);
@@ -374,7 +332,7 @@ namespace QueryModel.Tests
             query.AddJoin(cars, dealers, QM_JOINTYPE.JT_INNER, "Make", "Make", QM_JOINOP.JOINOP_EQUAL);
             query.AddResultItem(cars, "Make", string.Empty, 0);
             AddSum(query, cars, "Price", "Total");
-            AddExpression(query, "Tag", "t1.Make || 'x'");
+            query.AddResultItem("t1.Make || 'x'", "Tag", "Tag");
             query.GroupStyle = QUERY_GROUP_STYLE.SELECTED_ITEMS;
             query.AddGroupItem(cars.GetColumnInfo("Make"), 1);
             AddFilter(query.WhereTree, query.CreateNewFilter(query.WhereTree, cars.GetColumnInfo("Make")), "=", "Volvo", true);

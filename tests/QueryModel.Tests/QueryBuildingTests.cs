@@ -32,17 +32,6 @@ namespace QueryModel.Tests
             return query;
         }
 
-        private static Calculation Expression(EGQueryModel query, string alias, string sql)
-        {
-            SQLExpression exp = new SQLExpression();
-            exp.SetSQLXLHSType(LHS_TYPE.LHS_STRING, ColumnType.Numeric);
-            exp.SQLXLHSString = sql;
-            Calculation calc = new Calculation(alias, alias, exp, query);
-            query.AddCalculation(calc);
-            query.AddResultItem(new ResultItem(calc, query));
-            return calc;
-        }
-
         // ---- Job 1: tables ----
 
         [Fact]
@@ -287,8 +276,8 @@ namespace QueryModel.Tests
             Calculation brand = new Calculation("Brand", "Brand", recode, cars, "Make", query);
             query.AddCalculation(brand);
             query.AddResultItem(new ResultItem(brand, query));
-            Expression(query, "Thousands", "t1.Price / 1000");
-            Calculation top = Expression(query, "Top", "t1.Price");
+            query.AddResultItem("t1.Price / 1000", "Thousands", "Thousands");
+            Calculation top = query.AddResultItem("t1.Price", "Top", "Top").calculation;
             top.MakeAggregate("MAX", "t1.Price");
 
             Assert.Contains("SELECT /* Brand */ (CASE WHEN 'Volvo' = t1.Make THEN 'Swedish' " +
@@ -303,8 +292,8 @@ namespace QueryModel.Tests
         {
             Table cars;
             EGQueryModel query = Catalog.CarsQuery(out cars);
-            Calculation first = Expression(query, "Ratio", "t1.Price / 2");
-            Calculation second = Expression(query, "Other", "t1.Price / 3");
+            Calculation first = query.AddResultItem("t1.Price / 2", "Ratio", "Ratio").calculation;
+            Calculation second = query.AddResultItem("t1.Price / 3", "Other", "Other").calculation;
 
             string name = "RATIO";
             bool conflict;
@@ -326,7 +315,7 @@ namespace QueryModel.Tests
             Table cars;
             EGQueryModel query = Catalog.CarsQuery(out cars);
             ResultItem make = query.AddResultItem(cars, "Make", string.Empty, 0);
-            Calculation half = Expression(query, "Half", "t1.Price / 2");
+            Calculation half = query.AddResultItem("t1.Price / 2", "Half", "Half").calculation;
             query.AddOrderItem(new OrderItem(half, 1, QM_SORTTYPE.SORTTYPE_DESCENDING, query));
             query.AutoGenerateGroupBy = false;
             query.GroupStyle = QUERY_GROUP_STYLE.SELECTED_ITEMS;
