@@ -161,7 +161,6 @@ namespace GARRETRA.EG.DataAccess.DataModel
                 return (string)value;
             }
             double d = Convert.ToDouble(value, CultureInfo.InvariantCulture);
-            DateTime origin = new DateTime(1960, 1, 1);
             int decimals = 0;
             Match m = Regex.Match(Format.ToString(), @"\.(\d+)$");
             if (m.Success)
@@ -171,11 +170,11 @@ namespace GARRETRA.EG.DataAccess.DataModel
             switch (FormatCategory)
             {
                 case FormatCategory.Date:
-                    return origin.AddDays(Math.Floor(d)).ToString("ddMMMyyyy", CultureInfo.InvariantCulture).ToUpperInvariant();
+                    return UtilityFunctions.DateText(d);
                 case FormatCategory.DateTime:
-                    return origin.AddSeconds(d).ToString("ddMMMyyyy:HH:mm:ss", CultureInfo.InvariantCulture).ToUpperInvariant();
+                    return UtilityFunctions.DateTimeText(d);
                 case FormatCategory.Time:
-                    return TimeSpan.FromSeconds(d).ToString(@"h\:mm\:ss", CultureInfo.InvariantCulture);
+                    return UtilityFunctions.TimeText(d);
             }
             switch (Format.Name)
             {

@@ -1182,8 +1182,6 @@ namespace GARRETRA.Shared.Query
             TIME
         }
 
-        private static readonly DateTime s_Origin = new DateTime(1960, 1, 1);
-
         private readonly double m_Value;
         private readonly InputFormat m_Format;
         private readonly ColumnType m_Type;
@@ -1220,15 +1218,11 @@ namespace GARRETRA.Shared.Query
             }
             if (shown == ColumnType.Time)
             {
-                double abs = Math.Abs(seconds);
-                return string.Format(CultureInfo.InvariantCulture, "{0}{1}:{2:00}:{3:00}",
-                    (seconds < 0) ? "-" : string.Empty, Math.Floor(abs / 3600), Math.Floor(abs % 3600 / 60), abs % 60);
+                return UtilityFunctions.TimeText(seconds);
             }
             try
             {
-                DateTime value = s_Origin.AddSeconds(seconds);
-                string format = (shown == ColumnType.Date) ? "ddMMMyyyy" : "ddMMMyyyy:HH:mm:ss";
-                return value.ToString(format, CultureInfo.InvariantCulture).ToUpperInvariant();
+                return (shown == ColumnType.Date) ? UtilityFunctions.DateText(seconds / 86400) : UtilityFunctions.DateTimeText(seconds);
             }
             catch (ArgumentOutOfRangeException)
             {

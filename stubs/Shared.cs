@@ -405,17 +405,44 @@ namespace GARRETRA.Shared
             switch (category)
             {
                 case EGDATEFORMATCAT.EGDATEFORMAT_DATE:
-                    return "'" + s_Origin.AddDays(Math.Floor(value)).ToString("ddMMMyyyy", CultureInfo.InvariantCulture).ToUpperInvariant() + "'d";
+                    return "'" + DateText(value) + "'d";
                 case EGDATEFORMATCAT.EGDATEFORMAT_DATETIME:
                 case EGDATEFORMATCAT.MIXED:
-                    return "'" + s_Origin.AddSeconds(value).ToString("ddMMMyyyy:HH:mm:ss", CultureInfo.InvariantCulture).ToUpperInvariant() + "'dt";
+                    return "'" + DateTimeText(value) + "'dt";
                 default:
                     if (type == EGDATETYPE.EG_DOTNET)
                     {
-                        return "'" + TimeSpan.FromSeconds(value).ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture) + "'t";
+                        return "'" + TimeText(value) + "'t";
                     }
                     return value.ToString("R", CultureInfo.InvariantCulture);
             }
+        }
+
+        /// <summary>
+        /// Days from 1 Jan 1960 as DATE9. writes them: 15MAR2024.
+        /// </summary>
+        internal static string DateText(double days)
+        {
+            return s_Origin.AddDays(Math.Floor(days)).ToString("ddMMMyyyy", CultureInfo.InvariantCulture).ToUpperInvariant();
+        }
+
+        /// <summary>
+        /// Seconds from 1 Jan 1960 as DATETIME writes them: 15MAR2024:10:30:00.
+        /// </summary>
+        internal static string DateTimeText(double seconds)
+        {
+            return s_Origin.AddSeconds(Math.Floor(seconds)).ToString("ddMMMyyyy:HH:mm:ss", CultureInfo.InvariantCulture).ToUpperInvariant();
+        }
+
+        /// <summary>
+        /// Seconds after midnight as TIME writes them: 10:30:00 (hours may pass 24; a sign for
+        /// negative times).
+        /// </summary>
+        internal static string TimeText(double seconds)
+        {
+            double abs = Math.Floor(Math.Abs(seconds));
+            return string.Format(CultureInfo.InvariantCulture, "{0}{1}:{2:00}:{3:00}",
+                (seconds < 0) ? "-" : string.Empty, Math.Floor(abs / 3600), Math.Floor(abs % 3600 / 60), abs % 60);
         }
 
         public static double GetGARRETRADateFromDateTimeValue(DateTime value)
