@@ -6302,7 +6302,7 @@ namespace GARRETRA.EG.QueryModel
                             newStr = string.Format("{0}.{1}", strValidTable, strValidCol);
                         }
 
-                        modified = c.ReplaceValue(strTblName, newStr);
+                        modified |= c.ReplaceValue(strTblName, newStr);
                     }
                 }
             }

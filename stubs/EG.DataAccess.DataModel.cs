@@ -348,13 +348,19 @@ namespace GARRETRA.EG.DataAccess.DataModel
             for (int i = first - 1; i < member.Rows.Count && i < obs; i++)
             {
                 object value = member.Rows[i][index];
+                if (value is string && ((string)value).Trim().Length == 0)
+                {
+                    value = null;
+                }
                 if (!values.Exists(v => object.Equals(v, value)))
                 {
                     values.Add(value);
                 }
             }
-            // Missing values sort first, as the server orders them.
-            values.Sort((a, b) => a == null ? (b == null ? 0 : -1) : b == null ? 1 : Comparer.DefaultInvariant.Compare(a, b));
+            // A blank is the missing value; missing values sort first and character values by
+            // character code, as the server orders them.
+            values.Sort((a, b) => a == null ? (b == null ? 0 : -1) : b == null ? 1
+                : a is string ? string.CompareOrdinal((string)a, (string)b) : Comparer.DefaultInvariant.Compare(a, b));
 
             TableColumn column = member.Columns[index];
             m_Columns = new TableColumnCollection(new TableColumn[] { m.Groups["as"].Success ? column.Rename(m.Groups["as"].Value) : column });

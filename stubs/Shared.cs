@@ -54,7 +54,7 @@ namespace GARRETRA.Shared
     {
         public static readonly GARRETRAFormat Empty = new GARRETRAFormat(string.Empty, 0, -1);
 
-        private static readonly Regex s_Pattern = new Regex(@"^(\$?[A-Za-z_]*[A-Za-z_])?(\d*)\.(\d*)$");
+        private static readonly Regex s_Pattern = new Regex(@"^(\$?[A-Za-z_]*)(\d*)\.(\d*)$");
 
         private readonly string m_Name;
         private readonly int m_Width;

@@ -236,17 +236,22 @@ namespace QueryModel.Tests
         {
             Table cars;
             Catalog.CarsQuery(out cars);
+            // A blank is missing like the null, and a lower-case value sorts after upper case.
+            LibraryMember carsTable = Library.GetLibrary(Catalog.Local, "SALES").GetMember("CARS");
+            carsTable.AddRow(" ", 32000, null);
+            carsTable.AddRow("audi", 17900, null);
             Func<string, string> values = column =>
             {
                 cars.GetColumnInfo(column);
                 return string.Join(" ; ", cars.GetDistinctValues(column, -1, -1).Select(v => v.DisplayValue + "|" + v.FormattedValue + "|" + v.RawValue));
             };
 
-            Assert.Equal(4, cars.RowCount);
-            Assert.Equal("|| ; Saab|Saab|Saab ; Volvo|Volvo|Volvo", values("Make"));
+            Assert.Equal(6, cars.RowCount);
+            Assert.Equal("$20.", cars.GetColumnInfo("Make").OtherFormatName);
+            Assert.Equal("|| ; Saab|Saab|Saab ; Volvo|Volvo|Volvo ; audi|audi|audi", values("Make"));
             Assert.Equal("17900|17900|17900 ; 21000|21000|21000 ; 28500|28500|28500 ; 32000|32000|32000", values("Price"));
             Assert.Equal(".|.|. ; 20NOV2023|20NOV2023|23334 ; 15MAR2024|15MAR2024|23450 ; 02MAY2024|02MAY2024|23498", values("Sold"));
-            Assert.Equal(3, cars.GetDistinctValueCount("Make", false));
+            Assert.Equal(4, cars.GetDistinctValueCount("Make", false));
         }
 
         [Fact]
@@ -331,8 +336,8 @@ namespace QueryModel.Tests
             Table dealers = query.AddTable(Catalog.Input("DEALERS"));
             query.AddJoin(cars, dealers, QM_JOINTYPE.JT_INNER, "Make", "Make", QM_JOINOP.JOINOP_EQUAL);
             query.AddResultItem(cars, "Make", string.Empty, 0);
-            AddSum(query, cars, "Price", "Total");
             query.AddResultItem("t1.Make || 'x'", "Tag", "Tag");
+            AddSum(query, cars, "Price", "Total");
             query.GroupStyle = QUERY_GROUP_STYLE.SELECTED_ITEMS;
             query.AddGroupItem(cars.GetColumnInfo("Make"), 1);
             AddFilter(query.WhereTree, query.CreateNewFilter(query.WhereTree, cars.GetColumnInfo("Make")), "=", "Volvo", true);
@@ -347,6 +352,7 @@ namespace QueryModel.Tests
             Assert.True(query.ReplaceJoinColumn("t1", "Make", maker, true));
             Assert.True(query.ReplaceOrderItemColumn("t1.Make", maker, true));
             Assert.True(query.ReplaceResultItemColumn("t1.Make", maker, true));
+            // Tag changes, the later Total does not: the call still answers true.
             Assert.True(query.ReplaceCalculationColumn("t1", "Make", maker, true));
             Assert.True(query.ReplaceGroupItemColumn("t1", "Make", maker, true));
 
