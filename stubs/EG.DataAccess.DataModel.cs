@@ -319,7 +319,15 @@ namespace GARRETRA.EG.DataAccess.DataModel
         {
             native = m_Rows[(int)m_Cursor][column];
             formatted = m_Columns[column].FormatValue(native);
-            return native == null || (native is string && ((string)native).Trim().Length == 0);
+            return IsMissing(native);
+        }
+
+        /// <summary>
+        /// A null, or a blank character value, is the missing value.
+        /// </summary>
+        private static bool IsMissing(object value)
+        {
+            return value == null || (value is string && ((string)value).Trim().Length == 0);
         }
 
         private void RunDistinctQuery(string sql)
@@ -348,7 +356,7 @@ namespace GARRETRA.EG.DataAccess.DataModel
             for (int i = first - 1; i < member.Rows.Count && i < obs; i++)
             {
                 object value = member.Rows[i][index];
-                if (value is string && ((string)value).Trim().Length == 0)
+                if (IsMissing(value))
                 {
                     value = null;
                 }
