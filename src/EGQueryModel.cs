@@ -524,9 +524,8 @@ namespace GARRETRA.EG.QueryModel
 			}
 			else
 			{
-				// A missing Server element leaves null here, not the empty string that a new model
-				// starts with.
-				m_strServer = null;
+				// A missing Server element leaves the empty string that a new model starts with.
+				m_strServer = string.Empty;
 			}
 
 			xElement = xQueryModel[OUTPUTLABEL_TAG];
@@ -967,10 +966,11 @@ namespace GARRETRA.EG.QueryModel
                 {
                     string calcAlias = calcAliasNodes[i].InnerText;
 
-                    calcAlias.Replace("'", "&apos;");
+                    // An apostrophe ends an XPath literal, so it is joined in with concat.
+                    calcAlias = calcAlias.Replace("'", "', \"'\", '");
 
                     // Get a reference to the calculation in payload of filter footprint with Alias.
-                    string nodeStr = String.Format("child::*[Alias='{0}']", calcAlias);
+                    string nodeStr = String.Format("child::*[Alias=concat('{0}', '')]", calcAlias);
                     // XPath string equality is case-sensitive, so the filter text must match the
                     // stored alias exactly.
                     XmlNode xCalculation = xCalculations.SelectSingleNode(nodeStr);
@@ -4042,7 +4042,7 @@ namespace GARRETRA.EG.QueryModel
                 isExchange = qminfo.DBConnection;
             }
 
-            ExplicitEngine = ParseDatabaseEngineString(qminfo.DBEngine);
+            ExplicitEngine = ParseDatabaseEngineString(qminfo?.DBEngine);
 
             if (isExchange)
             {
@@ -5273,9 +5273,9 @@ namespace GARRETRA.EG.QueryModel
         {
             Table[] tables = GetTableList();
 
-            // An index out of range changes nothing. Connection info is refreshed only when the
-            // table has a target server.
-            if (index >= 0 && index < tables.Length)
+            // An index out of range, or a query without tables, changes nothing. Connection info
+            // is refreshed only when the table has a target server.
+            if (tables != null && index >= 0 && index < tables.Length)
             {
                 Table table = tables[index];
 
@@ -5308,7 +5308,7 @@ namespace GARRETRA.EG.QueryModel
         {
             Table[] tables = GetTableList();
 
-            for (int i = 0; i < tables.Length; ++i)
+            for (int i = 0; tables != null && i < tables.Length; ++i)
             {
                 if (tables[i].InputData != null)
                 {

@@ -62,14 +62,15 @@ namespace GARRETRA.EG.QueryModel
             {
                 c = xNode.ChildNodes.Count;
             }
-            // Joins loaded here are not hooked to JoinTypeChanged and do not set the union flag;
-            // only AddJoin does either.
+            // Joins loaded here are hooked to JoinTypeChanged and set the union flag, as in AddJoin.
             m_lstJoins = new ArrayList(c);
             for (int i = 0; i < c; i++)
             {
                 Join join = new Join(xNode.ChildNodes[i], qm);
 
                 this.m_lstJoins.Add(join);
+                join.OnJoinTypeChanged += new Join.JoinTypeChangeHandler(JoinTypeChanged);
+                m_bIsUnion = m_bIsUnion || join.JoinType == QM_JOINTYPE.JT_UNION;
             }
         }
 

@@ -221,9 +221,9 @@ namespace GARRETRA.EG.QueryModel
         /// <param name="oi"></param>
         internal void InternalInsertOrderItem(int nPos, OrderItem oi)
         {
-            // nPos must lie in 0..Count-1, so appending at the end is silently refused; duplicates
-            // are skipped and the indexes are not renumbered.
-            if (nPos >= 0 && nPos < m_lstOIs.Count)
+            // nPos must lie in 0..Count, where Count appends at the end; duplicates are skipped and
+            // the indexes are not renumbered.
+            if (nPos >= 0 && nPos <= m_lstOIs.Count)
             {
                 if (!m_lstOIs.Contains(oi))
                 {

@@ -146,8 +146,8 @@ namespace GARRETRA.EG.QueryModel
         }
         #region "IBasicQueryColumn Members"
         /// <summary>
-        /// This returns true only while m_Format equals GARRETRAFormat.Empty. No shown code ever assigns
-        /// m_Format.
+        /// This returns true only while m_Format differs from GARRETRAFormat.Empty. No shown code ever
+        /// assigns m_Format.
         /// </summary>
         public bool HasFormat
         {
@@ -155,11 +155,11 @@ namespace GARRETRA.EG.QueryModel
             {
                 if (m_Format != GARRETRAFormat.Empty)
                 {
-                    return false;
+                    return true;
                 }
                 else
                 {
-                    return true;
+                    return false;
                 }
             }
         }

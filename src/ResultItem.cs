@@ -1385,10 +1385,9 @@ namespace GARRETRA.EG.QueryModel
                             int nDot = strInnerExp.IndexOf(".");
                             if (nDot > 0)
                             {
-                                // Takes the text before the dot less its last character as the
-                                // table alias, so "t1 .col" gives "t1"; with no space before the
-                                // dot, "t1.col" gives only "t".
-                                string strAlias = strInnerExp.Substring(0, nDot - 1);
+                                // Takes the text before the dot as the table alias, so both
+                                // "t1 .col" and "t1.col" give "t1".
+                                string strAlias = strInnerExp.Substring(0, nDot).TrimEnd();
                                 string strBaseName = strInnerExp.Substring(nDot + 1).TrimEnd();
                                 tableID = qm.TableFromAlias(strAlias);
                                 if (tableID != null)

@@ -258,7 +258,7 @@ namespace GARRETRA.EG.QueryModel
         //---- Internal functions -------
         internal void InternalInsertResultItem(int nPos, ResultItem ri)
         {
-            if ((nPos >= 0) && (nPos < m_lstResults.Count))
+            if ((nPos >= 0) && (nPos <= m_lstResults.Count))
             {
                 if (!m_lstResults.Contains(ri))
                 {

@@ -1031,9 +1031,9 @@ namespace GARRETRA.EG.QueryModel
                         string sourceServer = dm.Server;
 
                         string newLibref = "WORK";
-                        // A member name set by an earlier copy is reused, so a repeated copy
-                        // targets the same member instead of a new name.
-                        string tmpTargetMemberName = string.IsNullOrEmpty(m_strTargetMemberName) ? dm.TableName : m_strTargetMemberName;
+                        // A member name set by an earlier copy is reused, without the password
+                        // text added to it below, so a repeated copy targets the same member.
+                        string tmpTargetMemberName = string.IsNullOrEmpty(m_strTargetMemberName) ? dm.TableName : m_strTargetMemberName.Split(new string[] { " (pw=" }, StringSplitOptions.None)[0];
 
                         EGQueryModel.ConnectToGARRETRAWorkspace(sourceServer);
 
@@ -2025,8 +2025,8 @@ namespace GARRETRA.EG.QueryModel
 
         /// <summary>
         /// Changing the source releases everything cached for the old one, including its librefs,
-        /// before the new source is attached. The data ID is refreshed even when the same source is
-        /// assigned again.
+        /// its event handler and its last copy, before the new source is attached. The data ID is
+        /// refreshed even when the same source is assigned again.
         /// </summary>
         public ICanBeInputData InputData
         {
@@ -2040,6 +2040,12 @@ namespace GARRETRA.EG.QueryModel
                 {
                     // Just Connect to the new source
                     CleanupCachedStuff(true);
+                    if (m_InputData != null)
+                    {
+                        m_InputData.AccessorClosing -= DataAccessorClosing;
+                    }
+                    m_dtLastCopiedToTargetServerDate = DateTime.MinValue;
+                    m_strTargetMemberName = null;
                     m_InputData = value;
                     if (m_InputData != null)
                     {
@@ -2435,6 +2441,10 @@ namespace GARRETRA.EG.QueryModel
                 {
                     // dispose any managed code
                     CleanupCachedStuff(false);
+                    if (m_InputData != null)
+                    {
+                        m_InputData.AccessorClosing -= DataAccessorClosing;
+                    }
 
                     // Prevent the finalizer from running for this object
                     GC.SuppressFinalize(this);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security;
 using System.Xml;
 using GARRETRA.EG.DataAccess.DataModel;
@@ -125,6 +126,28 @@ namespace QueryModel.Tests
         }
 
         [Fact]
+        public void LoadedJoinsBetweenTheSameTablesKeepOneType()
+        {
+            Catalog.NewServer();
+            EGQueryModel query = new EGQueryModel();
+            InputData carsIn = Catalog.Input("CARS");
+            InputData dealersIn = Catalog.Input("DEALERS");
+            Table cars = query.AddTable(carsIn);
+            Table dealers = query.AddTable(dealersIn);
+            query.AddJoin(cars, dealers, QM_JOINTYPE.JT_OUTERLEFT, "Make", "Make", QM_JOINOP.JOINOP_EQUAL);
+            query.AddJoin(cars, dealers, QM_JOINTYPE.JT_OUTERLEFT, "Make", "City", QM_JOINOP.JOINOP_NOTEQUAL);
+            query.AddResultItem(dealers, "City", string.Empty, 0);
+            query.SetOutputLocation("WORK", "X");
+
+            EGQueryModel loaded = Catalog.Load(Catalog.Save(query), 8.1, carsIn, dealersIn);
+            loaded.GetJoinList()[0].JoinType = QM_JOINTYPE.JT_INNER;
+
+            Assert.Equal(QM_JOINTYPE.JT_INNER, loaded.GetJoinList()[1].JoinType);
+            Assert.Contains("FROM SALES.CARS t1, SALES.DEALERS t2" + Environment.NewLine + "      WHERE (t1.Make = t2.Make AND t1.Make ^= t2.City);",
+                loaded.GetSubmitString(true));
+        }
+
+        [Fact]
         public void PassThroughSettingsAreSavedWithThePasswordEncrypted()
         {
             Server server = Catalog.NewServer();
@@ -200,7 +223,9 @@ namespace QueryModel.Tests
             string xml = "<Project><QueryModel><Server>Local</Server><OutputLibrary>WORK</OutputLibrary><OutputMember>OLD</OutputMember>"
                 + "<InputTables><Table><ID>T1</ID><Alias>t1</Alias><DataID>" + carsIn.ID + "</DataID></Table></InputTables>"
                 + "<ResultItems><ResultItem><TableID>T1</TableID><Expression><LHS_TYPE>LHS_COLUMN</LHS_TYPE>"
-                + "<LHS_String>t1.Make</LHS_String></Expression></ResultItem></ResultItems>"
+                + "<LHS_String>t1.Make</LHS_String></Expression></ResultItem>"
+                + "<ResultItem><Alias>Total</Alias><IsComputed>True</IsComputed><Expression><LHS_TYPE>LHS_STRING</LHS_TYPE>"
+                + "<LHS_String>SUM(t1.Price)</LHS_String></Expression></ResultItem></ResultItems>"
                 + "<WhereFilters><FilterRoot>" + id[0] + "</FilterRoot>"
                 + filter(0, "<RightAnd>" + id[1] + "</RightAnd>", "Make", "t1.Make = 'Volvo'")
                 + filter(1, "<OrChild>" + id[2] + "</OrChild>", "Price", "t1.Price &gt; 30000")
@@ -212,8 +237,12 @@ namespace QueryModel.Tests
             EGQueryModel v3 = Catalog.Load(xml, 3.0, carsIn);
 
             Assert.False(v3.HasSerializationError, v3.SerializationErrors);
-            Assert.Contains("SELECT t1.Make" + Environment.NewLine + "      FROM SALES.CARS t1" + Environment.NewLine
+            Assert.Contains("SELECT t1.Make, " + Environment.NewLine + "          /* Total */" + Environment.NewLine
+                + "            (SUM(t1.Price)) AS Total" + Environment.NewLine + "      FROM SALES.CARS t1" + Environment.NewLine
                 + "      WHERE t1.Make = 'Volvo' AND (t1.Price > 30000 OR t1.Price BETWEEN 10000 AND 18000);", v3.GetSubmitString(true));
+            ResultItem total = v3.GetResultItemList()[1];
+            Assert.Equal(ResultItem.ResultItemType.AGGREGATE, total.RIType);
+            Assert.Same(v3.GetTableList()[0], total.table);
             QueryModelParameter prompt = v3.OldParameterList.GetParameterItems().Single();
             Assert.Equal("min_price", prompt.ParameterName);
             Assert.Equal("min price", prompt.ParameterPrompt);
@@ -385,6 +414,17 @@ namespace QueryModel.Tests
             Assert.Contains("INNER JOIN WORK.DEALERS t2 ON (t1.Make = t2.Make)", code);
             LibraryMember copy = Library.GetLibrary(Catalog.Local, "WORK").GetMember("DEALERS");
             Assert.Equal(new object[] { "Saab", "Trollhattan" }, copy.Rows[1]);
+
+            // Another, password-protected source on that server is copied afresh under its own
+            // name, which stays when the tables are resolved again.
+            LibraryMember shops = Library.GetLibrary("Remote", "SALES").AddTable("SHOPS",
+                new TableColumn("Make", "Maker", ColumnType.Character, 20, "$20."),
+                new TableColumn("City", "City", ColumnType.Character, 30, "$30."));
+            shops.Password = new NetworkCredential(string.Empty, "secret").SecurePassword;
+            query.ChangeQueryTableInputData(dealers, Catalog.Input("SHOPS", "Remote"));
+            Assert.Contains("INNER JOIN WORK.SHOPS (PW=", query.GetSubmitString(true));
+            query.CloseAllTableAccessors();
+            Assert.Contains("INNER JOIN WORK.SHOPS (PW=", query.GetSubmitString(true));
         }
     }
 }

@@ -159,6 +159,24 @@ namespace QueryModel.Tests
             Assert.Contains("SELECT t2.Make AS price1 FROM", Code(query));
         }
 
+        [Fact]
+        public void ItemsTakenOutLastGoBackAtTheEnd()
+        {
+            Table cars;
+            EGQueryModel query = Catalog.CarsQuery(out cars);
+            query.AddResultItem(cars, "Make", string.Empty, 0);
+            ResultItem price = query.AddResultItem(cars, "Price", string.Empty, 0);
+            query.AddOrderItem(cars, "Make", 1, QM_SORTTYPE.SORTTYPE_ASCENDING);
+            OrderItem byPrice = query.AddOrderItem(cars, "Price", 2, QM_SORTTYPE.SORTTYPE_DESCENDING);
+
+            query.InternalRemoveResultItem(price);
+            query.InternalInsertResultItem(1, price);
+            query.InternalRemoveOrderItem(byPrice);
+            query.InternalInsertOrderItem(1, byPrice);
+
+            Assert.Contains("SELECT t1.Make, t1.Price FROM SALES.CARS t1 ORDER BY t1.Make, t1.Price DESC;", Code(query));
+        }
+
         // ---- Job 3: joins ----
 
         [Fact]
@@ -279,11 +297,12 @@ namespace QueryModel.Tests
             query.AddResultItem("t1.Price / 1000", "Thousands", "Thousands");
             Calculation top = query.AddResultItem("t1.Price", "Top", "Top").calculation;
             top.MakeAggregate("MAX", "t1.Price");
+            query.AddResultItem("t1.Make", "Makers", "Makers").calculation.MakeAggregate("NDISTINCT", "t1.Make");
 
             Assert.Contains("SELECT /* Brand */ (CASE WHEN 'Volvo' = t1.Make THEN 'Swedish' " +
                 "WHEN t1.Make >= 'A' AND t1.Make <= 'M' THEN 'Early' WHEN t1.Make > 'T' THEN 'Late' " +
                 "ELSE 'Other' END) AS Brand, /* Thousands */ (t1.Price / 1000) AS Thousands, " +
-                "/* Top */ (MAX(t1.Price)) AS Top FROM SALES.CARS t1 " +
+                "/* Top */ (MAX(t1.Price)) AS Top, /* Makers */ (N(DISTINCT(t1.Make))) AS Makers FROM SALES.CARS t1 " +
                 "GROUP BY (CALCULATED Brand), (CALCULATED Thousands);", Code(query));
         }
 
