@@ -73,9 +73,9 @@ namespace GARRETRA.EG.QueryModel
                     // the agg function and no nesting inside.
                     var m = Match.Empty;
                     var aggString = string.Empty;
-                    // The fallback also accepts any single character other than a parenthesis
-                    // before "(", not only an aggregate name.
-                    aggString += $"\\b({Aggregates}|[^()])";
+                    // The fallback lets text without parentheses, such as "totalfee/", come
+                    // before the aggregate.
+                    aggString += $"[^()]*\\b({Aggregates})";
                     aggString += @"[ ]*\([^,()]+\)";
 
                     var r = new Regex(aggString);
@@ -153,9 +153,9 @@ namespace GARRETRA.EG.QueryModel
         {
             for (var m = MatchSingleParenthesis(SubjectString); m.Success; m = MatchSingleParenthesis(SubjectString))
             {
-                // Parentheses are stripped only when the match starts at index 0; "(a)+(b)"
-                // becomes "a)+(b", because the greedy match spans both groups.
-                if (m.Index != 0)
+                // Parentheses are stripped only when the match starts at index 0 and its opening
+                // parenthesis closes at its end; "(a)+(b)" stays as it is.
+                if (m.Index != 0 || !Regex.IsMatch(m.Value.Substring(1, m.Length - 2), @"^(?>[^()]+|\((?<number>)|\)(?<-number>))*(?(number)(?!))$"))
                 {
                     //only cleanup the front
                     break;
@@ -182,7 +182,9 @@ namespace GARRETRA.EG.QueryModel
             if (m.Success)
             {
                 var strAggregates = string.Empty;
-                strAggregates += $"\\b({Aggregates})";
+                // Only a name followed by "(" counts, so "stderr(" is not read as "std" and a
+                // column such as "total" is not read as "t".
+                strAggregates += $"\\b({Aggregates})(?=[ ]*\\()";
                 var r = new Regex(strAggregates);
                 var m2 = r.Match(strLowerCase);
                 if (m2.Success)

@@ -68,8 +68,8 @@ namespace GARRETRA.EG.QueryModel
 		public QueryFilterNode(string exp, QueryFilterNode RightAnd, QueryFilterNode OrChild)
 		{  
 			m_ID=Guid.NewGuid();
-			m_strRightAndID=RightAnd.m_strRightAndID;
-			m_strOrChildID=OrChild.m_strOrChildID;
+			m_strRightAndID=RightAnd.GetSerializationID();
+			m_strOrChildID=OrChild.GetSerializationID();
 			m_RightAnd=RightAnd;
 			m_OrChild=OrChild;
 			m_Exp = new SQLExpression();
@@ -91,7 +91,7 @@ namespace GARRETRA.EG.QueryModel
 			m_nMaxColLength=fn.m_nMaxColLength;
 			m_strColLabel=fn.m_strColLabel;
 			m_strColName=fn.m_strColName;
-			m_strColFormat=fn.m_strColName;
+			m_strColFormat=fn.m_strColFormat;
 			m_strContext=fn.m_strContext;
 			m_LeftAnd=fn.m_LeftAnd;
 			m_RightAnd=fn.m_RightAnd;
@@ -254,8 +254,8 @@ namespace GARRETRA.EG.QueryModel
 
             string retOp = string.Empty;
             // Order matters: each longer operator must come before any shorter one it begins with
-            // (">=" before ">", "=*" before "="), because the first StartsWith match wins.
-            string[] parseops = new string[]{"IS MISSING", "BETWEEN", "CONTAINS","IS NULL", "LIKE", "IN", "=*",">=","<=","=",">","<"};
+            // (">=" before ">", "=*" before "=", "<>" before "<"), because the first StartsWith match wins.
+            string[] parseops = new string[]{"IS MISSING", "BETWEEN", "CONTAINS","IS NULL", "LIKE", "IN", "=*",">=","<=","<>","=",">","<"};
             foreach(string parseop in parseops )
             {
                 if(op.StartsWith(parseop))
@@ -265,11 +265,11 @@ namespace GARRETRA.EG.QueryModel
                 }
             }
             
-            // The offset is taken in the original strExp, not in the upper-cased copy, so the
-            // caller can cut the right-hand side from the unchanged text. For " >= 5" the result
-            // is IndexOf(">=") + 2 = 3. If no operator matched, retOp is empty, IndexOf("") is 0,
+            // The offset is taken in the original strExp, without regard to case, so the caller can
+            // cut the right-hand side from the unchanged text. For " >= 5" the result is
+            // IndexOf(">=") + 2 = 3. If no operator matched, retOp is empty, IndexOf("") is 0,
             // and the whole string becomes the right-hand side.
-            ExpressionStart = strExp.IndexOf(retOp) + retOp.Length;
+            ExpressionStart = strExp.IndexOf(retOp, StringComparison.OrdinalIgnoreCase) + retOp.Length;
 
             // A leading NOT is folded into the comparison so the editor shows a plain operator.
             // For example, NOT > becomes <=. Operators that have no opposite keep a "NOT " prefix,
@@ -676,7 +676,10 @@ namespace GARRETRA.EG.QueryModel
                 }
             }
             catch
-            { }
+            {
+                // The caller reports the failure and keeps no half-converted tree.
+                throw;
+            }
         }
 
         internal void AddGroupsToGARRETRAShared(FilterTree filterTree, QueryFilterNode qfn)

@@ -40,11 +40,11 @@ namespace GARRETRA.EG.QueryModel
 				strID = xRoot.InnerText;
 			}
 
-			// A root element whose text is empty but which has more than one child means the saved
-			// filters have lost their starting point, so loading stops here.
+			// A root element whose text is empty beside Filter elements means the saved filters
+			// have lost their starting point, so loading stops here.
 			if (strID.Length == 0 &&
 				xRoot != null &&
-				xRoot.ChildNodes.Count > 1)
+				xNode.ChildNodes.Count > 1)
 			{
                 throw new QueryModelException(QueryModelExceptionType.Serialization_Error, "There are FilterNodes, but no Root", null);
 			}

@@ -174,8 +174,9 @@ namespace GARRETRA.EG.QueryModel
             }
 
             // With both right-hand strings empty, the operator is reset, so a saved condition that
-            // has no value never carries an operator.
-            if ((m_strRHSStringOne == null) || (m_strRHSStringOne.Length == 0))
+            // has no value never carries an operator; IS NULL and IS MISSING take no value and stay.
+            if (((m_strRHSStringOne == null) || (m_strRHSStringOne.Length == 0)) &&
+                m_opType != OP_TYPE.OPTYPE_ISNULL && m_opType != OP_TYPE.OPTYPE_ISMISSING)
             {
                 if ((m_strRHSStringTwo == null) || (m_strRHSStringTwo.Length == 0))
                 {
@@ -219,8 +220,8 @@ namespace GARRETRA.EG.QueryModel
             switch (m_lhsType)
             {
                 case LHS_TYPE.LHS_STRING:
-                    // A string left side, or a column one containing a dot, produces only the left
-                    // side text; no operator or right-hand side is appended to it.
+                    // A string left side produces only the left side text; no operator or
+                    // right-hand side is appended to it.
                     bPreLHSAppended = true;
                     s.Append(m_strLHSString);
                     break;
@@ -235,8 +236,8 @@ namespace GARRETRA.EG.QueryModel
                     break;
                     
                 case LHS_TYPE.LHS_COLUMN:
-                    // A column left side with no dot appends nothing itself and falls through to
-                    // the right-hand side.
+                    // A column left side, "table.column" or a bare column, is followed by the
+                    // operator and the right-hand side.
                     int nIndex = m_strLHSString.IndexOf(".");
                     if (nIndex >= 0)
                     {
@@ -244,7 +245,10 @@ namespace GARRETRA.EG.QueryModel
                         string strColumnName = m_strLHSString.Substring(nIndex + 1);
                         s.AppendFormat("{0}.{1}", UtilityFunctions.GARRETRAValidLiteral(strTableName, false),
                             UtilityFunctions.GARRETRAValidLiteral(strColumnName, false));
-                        bPreLHSAppended = true;
+                    }
+                    else
+                    {
+                        s.Append(UtilityFunctions.GARRETRAValidLiteral(m_strLHSString, false));
                     }
                     break;
                    
@@ -271,8 +275,7 @@ namespace GARRETRA.EG.QueryModel
                             string strColumnName = m_strRHSStringOne.Substring(nIndex + 1);
                             s.AppendFormat("{0}.{1}", UtilityFunctions.GARRETRAValidLiteral(strTableName, false),
                                 UtilityFunctions.GARRETRAValidLiteral(strColumnName, false));
-                            // For BETWEEN the two column references are joined with no AND between
-                            // them.
+                            // For BETWEEN the two column references are joined with AND.
                             if (m_opType == OP_TYPE.OPTYPE_BETWEEN)
                             {
                                 nIndex = m_strRHSStringTwo.IndexOf('.');
@@ -281,7 +284,7 @@ namespace GARRETRA.EG.QueryModel
                                 {
                                     strTableName = m_strRHSStringTwo.Substring(0, nIndex);
                                     strColumnName = m_strRHSStringTwo.Substring(nIndex + 1);
-                                    s.AppendFormat("{0}.{1}", UtilityFunctions.GARRETRAValidLiteral(strTableName, false),
+                                    s.AppendFormat(" AND {0}.{1}", UtilityFunctions.GARRETRAValidLiteral(strTableName, false),
                                         UtilityFunctions.GARRETRAValidLiteral(strColumnName, false));
                                 }
                                 else
@@ -300,30 +303,30 @@ namespace GARRETRA.EG.QueryModel
                         // IS NULL and IS MISSING take no value, so only the operator is written.
                         if (m_opType != OP_TYPE.OPTYPE_ISMISSING && m_opType != OP_TYPE.OPTYPE_ISNULL)
                         {
-                            if (m_strColumnInFormat.Length > 0)
+                            string strInFormat = m_strColumnInFormat;
+                            if (strInFormat.Length > 0)
                             {
                                 string strTmp = m_strRHSStringOne;
 
                                 // Non-numeric constants are wrapped in double quotes before
-                                // input(); the text is not escaped, so an embedded quote ends the
-                                // literal early.
+                                // input(), with an embedded quote doubled.
                                 if (m_lhsColType != ColumnType.Numeric)
                                 {
-                                    strTmp = "\"" + strTmp + "\"";
+                                    strTmp = "\"" + strTmp.Replace("\"", "\"\"") + "\"";
                                 }
                                 // if the constant type does not match the input format, then we don't want to change the format so we
                                 // had better make it match for input to work.. A known case is that we have a numeric constant, but
                                 // the LHS is say formatted as a character.  That format cannot be used to read numeric input data
                                 // we can however use numeric reading on the character variable without a problem.. In doing so
                                 // we need to kill the format character since we are no longer returning a string
-                                else if (m_strColumnInFormat[0] == '$' && strTmp.Length >= 2)
+                                else if (strInFormat[0] == '$')
                                 {
-                                    // This assigns the field, so the changed format also applies
-                                    // to the BETWEEN second value and to later serialization.
-                                    m_strColumnInFormat = string.Format("${0}.", m_strColumnInFormat.Substring(strTmp.Length - 2));
+                                    // The changed format also applies to the BETWEEN second value,
+                                    // but the stored format is kept.
+                                    strInFormat = strInFormat.Substring(1);
                                 }
 
-                                s.AppendFormat("input({0}, {1})", strTmp, m_strColumnInFormat);
+                                s.AppendFormat("input({0}, {1})", strTmp, strInFormat);
                             }
                             else
                             {
@@ -332,17 +335,17 @@ namespace GARRETRA.EG.QueryModel
 
                             if (m_opType == OP_TYPE.OPTYPE_BETWEEN)
                             {
-                                if (m_strColumnInFormat.Length > 0)
+                                if (strInFormat.Length > 0)
                                 {
 
                                     string strTmp = m_strRHSStringTwo;
 
                                     if (m_lhsColType != ColumnType.Numeric)
                                     {
-                                        strTmp = "\"" + strTmp + "\"";
+                                        strTmp = "\"" + strTmp.Replace("\"", "\"\"") + "\"";
                                     }
 
-                                    s.AppendFormat(" AND input({0}, {1})", strTmp, m_strColumnInFormat);
+                                    s.AppendFormat(" AND input({0}, {1})", strTmp, strInFormat);
                                 }
                                 else
                                 {
@@ -504,12 +507,12 @@ namespace GARRETRA.EG.QueryModel
         }
 
         /// <summary>
-        /// Uses the reference hash, so two instances that are Equals still generally hash
-        /// differently in hashed collections.
+        /// Hashes the parts that Equals compares, so two instances that are Equals hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(SQLXLHSType, SQLXLHSString.ToLower(), SQLXRHSType,
+                RightHandSideStringOne.ToLower(), m_strRHSStringTwo.ToLower(), OperationType);
         }
     }
 }

@@ -199,6 +199,40 @@ namespace QueryModel.Tests
             Assert.Equal("Twice > 5 AND t1.Make = 'Volvo'", Catalog.Load(xml, 3, cars.InputData).GetFilterString(true));
         }
 
+        [Theory]
+        [InlineData("t1.Make &lt;&gt; 'Volvo'", "t1.Make <> 'Volvo'")]
+        [InlineData("t1.Make in ('Volvo','Saab')", "t1.Make IN ('Volvo', 'Saab')")]
+        [InlineData("t1.Make BETWEEN 'A'", null)]
+        public void OlderFilterOperatorsAreReadInAnyCaseAndAnUnreadableFilterIsReported(string text, string where)
+        {
+            Table cars;
+            EGQueryModel query = Catalog.CarsQuery(out cars);
+            string xml = Catalog.Save(query).Replace("<WhereFilters />", "<WhereFilters><FilterRoot>" + OldID(1) + "</FilterRoot>"
+                + OldFilter(cars.ID, 1, string.Empty, text, "Make") + "</WhereFilters>");
+
+            EGQueryModel loaded = Catalog.Load(xml, 3, cars.InputData);
+
+            Assert.Equal(where ?? string.Empty, loaded.GetFilterString(true));
+            Assert.Equal(where == null, loaded.HasSerializationError);
+        }
+
+        // Conditions of the older format, as their XML holds them.
+        [Theory]
+        [InlineData("LHS_COLUMN|Numeric|t1.Price|OPTYPE_GT|RHS_CONSTANT|30000||", "t1.Price > 30000")]
+        [InlineData("LHS_COLUMN|Numeric|Price|OPTYPE_ISNULL|RHS_CONSTANT|||", "Price IS NULL ")]
+        [InlineData("LHS_COLUMN|Numeric|t1.Price|OPTYPE_BETWEEN|RHS_COLUMN|t2.Low|t2.High|", "t1.Price BETWEEN t2.Low AND t2.High")]
+        [InlineData("LHS_COLUMN|Numeric|t1.Price|OPTYPE_BETWEEN|RHS_CONSTANT|5|10|$8.", "t1.Price BETWEEN input(5, 8.) AND input(10, 8.)")]
+        public void OlderConditionsWriteTheirWholeCondition(string parts, string sql)
+        {
+            string[] p = parts.Split('|');
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(string.Format("<Expression><LHS_TYPE>{0}</LHS_TYPE><LHS_DMCOLGROUP>{1}</LHS_DMCOLGROUP><LHS_String>{2}</LHS_String>"
+                + "<OutputType>{3}</OutputType><RHS_TYPE>{4}</RHS_TYPE><RHS_StringOne>{5}</RHS_StringOne><RHS_StringTwo>{6}</RHS_StringTwo>"
+                + "<InFormat>{7}</InFormat></Expression>", p));
+
+            Assert.Equal(sql, new SQLExpression(doc.DocumentElement).GenerateSQL());
+        }
+
         [Fact]
         public void FiltersSurviveSaveAndLoad()
         {

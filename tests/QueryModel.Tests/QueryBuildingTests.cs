@@ -390,6 +390,7 @@ namespace QueryModel.Tests
         [InlineData("count(distinct t1.Make)", true, true)]
         [InlineData("max((t1.Price + 1) * 2)", true, true)]
         [InlineData("((sum(weight))/(avg(height)))", true, false)]
+        [InlineData("t1.Price / sum(t1.Price)", true, true)]
         [InlineData("t1.Price * 2", false, false)]
         [InlineData("substr(t1.Make, 1, 2)", false, false)]
         [InlineData("t1.'Total sum (usd)'n * 2", false, false)]
@@ -406,7 +407,12 @@ namespace QueryModel.Tests
             string aggregate;
             Assert.Equal("t1.Price", Parser.GetAggregateExpression("(SUM(t1.Price))", out aggregate));
             Assert.Equal("SUM", aggregate);
+            Assert.Equal("t1.Price", Parser.GetAggregateExpression("t1.Price / sum(t1.Price)", out aggregate));
+            Assert.Equal("SUM", aggregate);
+            Parser.GetAggregateExpression("stderr(t1.Price)", out aggregate);
+            Assert.Equal("STDERR", aggregate);
             Assert.Equal("a+b", Parser.RemoveOuterParenthesis("((a+b))"));
+            Assert.Equal("(a)+(b)", Parser.RemoveOuterParenthesis("(a)+(b)"));
             Assert.Equal("x + (a)", Parser.RemoveDoubleParenthesis("x + ((a))"));
             Assert.Equal("((a))", Parser.MatchDoubleParenthesis("x((a))").Value);
         }
