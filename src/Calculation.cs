@@ -712,7 +712,8 @@ namespace GARRETRA.EG.QueryModel
                         // Remove the word "DISTINCT" from the name and place it inside
                         // the parenthesis of the aggregate function.  Example: the
                         // distinct count function is named "NDISTINCT".  The name
-                        // is changed to "N" ("SUM DISTINCT" to "SUM") and the expression is placed inside
+                        // is changed to "N" ("SUM DISTINCT" to "SUM") and the
+                        // expression is placed inside
                         // parenthesis and preceeded by the word "DISTINCT".
                         // Result: N(DISTINCT(expression))
                         string mainAggregateName = aggregateFunctionName.Substring(0, position).TrimEnd();
