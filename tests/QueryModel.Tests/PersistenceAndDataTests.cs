@@ -128,23 +128,16 @@ namespace QueryModel.Tests
         [Fact]
         public void LoadedJoinsBetweenTheSameTablesKeepOneType()
         {
-            Catalog.NewServer();
-            EGQueryModel query = new EGQueryModel();
-            InputData carsIn = Catalog.Input("CARS");
-            InputData dealersIn = Catalog.Input("DEALERS");
-            Table cars = query.AddTable(carsIn);
-            Table dealers = query.AddTable(dealersIn);
-            query.AddJoin(cars, dealers, QM_JOINTYPE.JT_OUTERLEFT, "Make", "Make", QM_JOINOP.JOINOP_EQUAL);
-            query.AddJoin(cars, dealers, QM_JOINTYPE.JT_OUTERLEFT, "Make", "City", QM_JOINOP.JOINOP_NOTEQUAL);
-            query.AddResultItem(dealers, "City", string.Empty, 0);
-            query.SetOutputLocation("WORK", "X");
+            InputData carsIn, dealersIn;
+            EGQueryModel query = FilteredQuery(out carsIn, out dealersIn);
+            query.AddJoin(query.GetTableList()[0], query.GetTableList()[1], QM_JOINTYPE.JT_OUTERLEFT, "Make", "City", QM_JOINOP.JOINOP_NOTEQUAL);
 
             EGQueryModel loaded = Catalog.Load(Catalog.Save(query), 8.1, carsIn, dealersIn);
             loaded.GetJoinList()[0].JoinType = QM_JOINTYPE.JT_INNER;
 
             Assert.Equal(QM_JOINTYPE.JT_INNER, loaded.GetJoinList()[1].JoinType);
-            Assert.Contains("FROM SALES.CARS t1, SALES.DEALERS t2" + Environment.NewLine + "      WHERE (t1.Make = t2.Make AND t1.Make ^= t2.City);",
-                loaded.GetSubmitString(true));
+            Assert.Contains("FROM SALES.CARS t1, SALES.DEALERS t2" + Environment.NewLine
+                + "      WHERE (t1.Make = t2.Make AND t1.Make ^= t2.City) AND t1.Make = 'Volvo'", loaded.GetSubmitString(true));
         }
 
         [Fact]
