@@ -15,7 +15,7 @@ namespace QueryModel.Tests
 {
     /// <summary>
     /// Run, preview and checking code, explicit pass-through, the output location and the preview
-    /// data source (jobs 7, 8, 9, 10 and 15).
+    /// data source.
     /// </summary>
     public class CodeGenerationTests
     {

@@ -15,7 +15,7 @@ using Xunit;
 namespace QueryModel.Tests
 {
     /// <summary>
-    /// Save and load (job 11), column values (job 12) and changing input data (job 13).
+    /// Save and load, column values and changing input data.
     /// </summary>
     public class PersistenceAndDataTests
     {

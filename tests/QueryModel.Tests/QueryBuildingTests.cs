@@ -10,8 +10,8 @@ using Xunit;
 namespace QueryModel.Tests
 {
     /// <summary>
-    /// Jobs 1, 2, 3, 4, 6 and 14: tables, result columns, joins, computed columns, grouping and
-    /// sorting, and the expression helpers, read from the code the query writes.
+    /// Tables, result columns, joins, computed columns, grouping and sorting, and the expression
+    /// helpers, read from the code the query writes.
     /// </summary>
     public class QueryBuildingTests
     {
@@ -32,7 +32,7 @@ namespace QueryModel.Tests
             return query;
         }
 
-        // ---- Job 1: tables ----
+        // ---- tables ----
 
         [Fact]
         public void TwoTablesGetDistinctAliasesAndTheirColumns()
@@ -103,7 +103,7 @@ namespace QueryModel.Tests
             Assert.Equal(256, query.GetTableCount());
         }
 
-        // ---- Job 2: result columns ----
+        // ---- result columns ----
 
         [Fact]
         public void SelectListsColumnsOfBothTablesAnExpressionLabelsFormatsAndASum()
@@ -177,7 +177,7 @@ namespace QueryModel.Tests
             Assert.Contains("SELECT t1.Make, t1.Price FROM SALES.CARS t1 ORDER BY t1.Make, t1.Price DESC;", Code(query));
         }
 
-        // ---- Job 3: joins ----
+        // ---- joins ----
 
         [Fact]
         public void JoinsOfEachTypeComeOutInOrderAndMoveAndDeleteChangeTheFromClause()
@@ -274,7 +274,7 @@ namespace QueryModel.Tests
             Assert.True(query.QueryContainsHeterogeneousJoin());
         }
 
-        // ---- Job 4: computed columns ----
+        // ---- computed columns ----
 
         [Fact]
         public void ExpressionAggregateAndRecodeCalculationsComeOutInTheSelect()
@@ -352,7 +352,7 @@ namespace QueryModel.Tests
             Assert.Contains("SELECT t1.Make FROM SALES.CARS t1 GROUP BY t1.Make;", Code(query));
         }
 
-        // ---- Job 6: grouping and sorting ----
+        // ---- grouping and sorting ----
 
         [Fact]
         public void AnAggregateGroupsByTheOtherColumnsAndOrderByFollowsTheSortItems()
@@ -383,7 +383,7 @@ namespace QueryModel.Tests
             Assert.Contains("GROUP BY t1.Make ORDER BY", Code(query));
         }
 
-        // ---- Job 14: expression helpers ----
+        // ---- expression helpers ----
 
         [Theory]
         [InlineData("SUM(t1.Price)", true, true)]
