@@ -45,12 +45,11 @@ namespace GARRETRA.EG.QueryModel
         public Join(XmlNode xNode, EGQueryModel qm)
         {
             //Get the Left Table
-            System.Xml.XmlElement xLTable = xNode[LEFTTABLE_TAG];
+            System.Xml.XmlElement xElement = xNode[LEFTTABLE_TAG];
 
-            if (xLTable != null)
+            if (xElement != null)
             {
-                string ltableID = xLTable.InnerText;
-                m_LeftTable = qm.GetTable(ltableID);
+                m_LeftTable = qm.GetTable(xElement.InnerText);
             }
             else
             {
@@ -58,11 +57,11 @@ namespace GARRETRA.EG.QueryModel
             }
 
             //Get the Left Column Name
-            xLTable = xNode[LCOLNAME_TAG];
+            xElement = xNode[LCOLNAME_TAG];
 
-            if (xLTable != null)
+            if (xElement != null)
             {
-                m_strLColName = xLTable.InnerText;
+                m_strLColName = xElement.InnerText;
             }
             else
             {
@@ -70,11 +69,11 @@ namespace GARRETRA.EG.QueryModel
             }
 
             //Get the Right Table
-            xLTable = xNode[RIGHTTABLE_TAG];
+            xElement = xNode[RIGHTTABLE_TAG];
 
-            if (xLTable != null)
+            if (xElement != null)
             {
-                m_RightTable = qm.GetTable(xLTable.InnerText);
+                m_RightTable = qm.GetTable(xElement.InnerText);
             }
             else
             {
@@ -82,11 +81,11 @@ namespace GARRETRA.EG.QueryModel
             }
 
             //Get the Right ColumnName
-            xLTable = xNode[RCOLNAME_TAG];
+            xElement = xNode[RCOLNAME_TAG];
 
-            if (xLTable != null)
+            if (xElement != null)
             {
-                m_strRColName = xLTable.InnerText;
+                m_strRColName = xElement.InnerText;
             }
             else
             {
@@ -94,12 +93,12 @@ namespace GARRETRA.EG.QueryModel
             }
 
             //Get the Join Operator
-            xLTable = xNode[JOINOP_TAG];
+            xElement = xNode[JOINOP_TAG];
 
-            if (xLTable != null)
+            if (xElement != null)
             {
 
-                m_joOperator = (QM_JOINOP)Enum.Parse(typeof(QM_JOINOP), xLTable.InnerText, true);
+                m_joOperator = (QM_JOINOP)Enum.Parse(typeof(QM_JOINOP), xElement.InnerText, true);
 
             }
             else
@@ -109,13 +108,13 @@ namespace GARRETRA.EG.QueryModel
 
 
             //Get the Join Type
-            xLTable = xNode[JOINTYPE_TAG];
+            xElement = xNode[JOINTYPE_TAG];
 
-            if (xLTable != null)
+            if (xElement != null)
             {
                 // Goes through the JoinType property so the display name is set from the type and
                 // OnJoinTypeChanged fires.
-                this.JoinType = (QM_JOINTYPE)Enum.Parse(typeof(QM_JOINTYPE), xLTable.InnerText, true);
+                this.JoinType = (QM_JOINTYPE)Enum.Parse(typeof(QM_JOINTYPE), xElement.InnerText, true);
             }
             else
             {
@@ -123,11 +122,11 @@ namespace GARRETRA.EG.QueryModel
             }
 
             //Get the Join Filter
-            xLTable = xNode[JOINFILTER_TAG];
+            xElement = xNode[JOINFILTER_TAG];
 
-            if (xLTable != null)
+            if (xElement != null)
             {
-                m_strJoinFilter = xLTable.InnerText;
+                m_strJoinFilter = xElement.InnerText;
             }
             else
             {
@@ -226,8 +225,7 @@ namespace GARRETRA.EG.QueryModel
         /// </summary>
         public void ReplaceValue(string replace, string with)
         {
-            string strTemp = m_strJoinFilter;
-            m_strJoinFilter = strTemp.Replace(replace, with);
+            m_strJoinFilter = m_strJoinFilter.Replace(replace, with);
         }
         /// <summary>
         /// Unlike the JoinType setter, this leaves the name unchanged and raises no event.

@@ -148,16 +148,16 @@ namespace GARRETRA.EG.QueryModel
             // for the tables involved. If there are, need to change the type
             // to match the what we are adding as well.
             //not doing this can result in multiple tables added in from clause.
-            foreach (Join join1 in this.m_lstJoins)
+            foreach (Join existingJoin in this.m_lstJoins)
             {
                 // Matching is by reference on the same left and right tables, in that direction
                 // only; a join with the two tables swapped is not aligned.
-                if (!ReferenceEquals(join, join1) && ReferenceEquals(join1.LeftTable, join.LeftTable) &&
-                    ReferenceEquals(join1.RightTable, join.RightTable))
+                if (!ReferenceEquals(join, existingJoin) && ReferenceEquals(existingJoin.LeftTable, join.LeftTable) &&
+                    ReferenceEquals(existingJoin.RightTable, join.RightTable))
                 {
                     // The new join's type wins over the types already in the list, so the tables
                     // are not pulled into the FROM clause more than once.
-                    join1.JoinType = join.JoinType;
+                    existingJoin.JoinType = join.JoinType;
                 }
             }
         }

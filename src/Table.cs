@@ -578,11 +578,10 @@ namespace GARRETRA.EG.QueryModel
                                     // Trailing blanks are trimmed from character values, since
                                     // padded fixed-width values would otherwise show as distinct
                                     // entries with spaces. Leading blanks are kept.
-                                    string FKtmp = varNativeVal.ToString().TrimEnd(' ');
-                                    string FVtmp = strFormattedVal.TrimEnd(' ');
-                                    v.RawValue = FKtmp;
-                                    v.DisplayValue = FKtmp;
-                                    v.FormattedValue = FVtmp;
+                                    string strRawVal = varNativeVal.ToString().TrimEnd(' ');
+                                    v.RawValue = strRawVal;
+                                    v.DisplayValue = strRawVal;
+                                    v.FormattedValue = strFormattedVal.TrimEnd(' ');
 
                                     a.Add(v);
                                 }
@@ -911,7 +910,7 @@ namespace GARRETRA.EG.QueryModel
                         // If the shared accessor is open for writing and cannot be protected, the
                         // distinct query is skipped and null is returned. Opening the shared
                         // Accessor here can itself throw.
-                        if (((DataAccessor)(Accessor)).OpenMode == OpenMode.Write && !m_InputData.ProtectAccessor())
+                        if (Accessor.OpenMode == OpenMode.Write && !m_InputData.ProtectAccessor())
                         {
                             return null;
                         }
@@ -1101,12 +1100,7 @@ namespace GARRETRA.EG.QueryModel
                 }
                 catch (System.Exception e)
                 {
-                    string strErrMsg = string.Empty;
-
-                    if (strErrMsg.Length == 0)
-                    {
-                        strErrMsg = e.Message;
-                    }
+                    string strErrMsg = e.Message;
 
 
                     // Any other failure is swallowed when the library turns out to be assigned
@@ -1154,17 +1148,12 @@ namespace GARRETRA.EG.QueryModel
             }
 
             // Write the original server and the original library and original member
-            string libServer = string.Empty;
-            libServer = Server;
-            xWriter.WriteElementString(INPUT_TABLE_ORIGINAL_SERVER_TAG, libServer);
+            xWriter.WriteElementString(INPUT_TABLE_ORIGINAL_SERVER_TAG, Server);
             xWriter.WriteElementString(INPUT_TABLE_ORIGINAL_LIBRARY_TAG, m_strLibrary);
             xWriter.WriteElementString(INPUT_TABLE_ORIGINAL_MEMBER_TAG, m_strMember);
 
             // Store the orinal engine of the inputdata passed to the Query
-            string engineName = string.Empty;
-            engineName = this.GetTableEngine();
-
-            xWriter.WriteElementString(INPUT_TABLE_ORIGINAL_ENGINE_TAG, engineName);
+            xWriter.WriteElementString(INPUT_TABLE_ORIGINAL_ENGINE_TAG, this.GetTableEngine());
         }
         #endregion
 
@@ -1230,10 +1219,10 @@ namespace GARRETRA.EG.QueryModel
                         string activeLibref;
                         string activeMember;
                         dm.GetActiveLibraryNameAndMember(out activeLibref, out activeMember);
-                        string str5 = activeLibref + "." + activeMember;
+                        string strLibrefAndMember = activeLibref + "." + activeMember;
                         // An empty library and member would give just "."; that case becomes an
                         // empty string instead.
-                        if (str5.Trim().Equals("."))
+                        if (strLibrefAndMember.Trim().Equals("."))
                         {
                             propertyValue = String.Empty;
                         }
@@ -1743,13 +1732,11 @@ namespace GARRETRA.EG.QueryModel
         private int CacheAllColumnsAndReturnCount()
         {
             int retVal = this.ColumnCount;
-            
-            int ColumnCount = retVal;
 
             // We're only interested in getting the unretrieved columns
             int retrievedCount = m_ColInfoMap.Count;
 
-            if (ColumnCount > retrievedCount)
+            if (retVal > retrievedCount)
             {
                 TableColumnCollection columnCollection = Accessor.GetAlternateColumns();
                 if (columnCollection == null)
@@ -1937,7 +1924,7 @@ namespace GARRETRA.EG.QueryModel
 
                             try
                             {
-                                if (((DataAccessor)(Accessor)).OpenMode == OpenMode.Write && !m_InputData.ProtectAccessor())
+                                if (Accessor.OpenMode == OpenMode.Write && !m_InputData.ProtectAccessor())
                                 {
                                     return -1;
                                 }

@@ -50,7 +50,7 @@ namespace GARRETRA.EG.QueryModel
 			
 			// Create the array list.
 			if (xNode.ChildNodes != null)
-				NumSubNodes = (int)xNode.ChildNodes.Count;
+				NumSubNodes = xNode.ChildNodes.Count;
 				
 			m_lstTables = new ArrayList(NumSubNodes);
 				
