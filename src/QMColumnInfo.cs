@@ -146,7 +146,7 @@ namespace GARRETRA.EG.QueryModel
         }
         #region "IBasicQueryColumn Members"
         /// <summary>
-        /// This returns true only while m_Format differs from GARRETRAFormat.Empty. No shown code ever
+        /// This returns true only while m_Format differs from GARRETRAFormat.Empty. Nothing in this class
         /// assigns m_Format.
         /// </summary>
         public bool HasFormat
@@ -238,15 +238,15 @@ namespace GARRETRA.EG.QueryModel
             get
             {
                 string strDisplayName = string.Empty;
-                string strColumnLabel = this.Name;
+                string strColumnName = this.Name;
 
                 if ((this.m_strLabel != null) && (this.m_strLabel.Length > 0))
                 {
-                    strDisplayName = string.Format("{0} ({1})", strColumnLabel, this.m_strLabel);
+                    strDisplayName = string.Format("{0} ({1})", strColumnName, this.m_strLabel);
                 }
                 else
                 {
-                    strDisplayName = strColumnLabel;
+                    strDisplayName = strColumnName;
                 }
                 return strDisplayName;
             }

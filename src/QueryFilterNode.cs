@@ -716,10 +716,10 @@ namespace GARRETRA.EG.QueryModel
                         nodes.Add(orChild);
                         nodes.Add(rightAnd);
 
-                        FilterNode createGroup = CreateGroup(filterTree, orChild, nodes);
-                        if (createGroup != null)
+                        FilterNode groupNode = CreateGroup(filterTree, orChild, nodes);
+                        if (groupNode != null)
                         {
-                            m_qfntofn.Add(qfn, createGroup);
+                            m_qfntofn.Add(qfn, groupNode);
                         }
                     }
                 }
@@ -968,8 +968,7 @@ namespace GARRETRA.EG.QueryModel
                 // is " >= 5".
                 if (strExpUpper.StartsWith(upJoined))
                 {
-                    int index = joinedName.Length;
-                    string strRightHS = m_Exp.SQLXLHSString.Substring(index);
+                    string strRightHS = m_Exp.SQLXLHSString.Substring(joinedName.Length);
 
                     // Find the operator from the rhs expression next.
                     int ExpressionStart;
@@ -1074,10 +1073,9 @@ namespace GARRETRA.EG.QueryModel
                 tempNext = tempNext.SiblingNode;
             }		
 
-            FilterNode previousNodeObj = previousNode;
-            FilterNode nodeObj = ((nextLink == null) ? null : nextLink.Node);
+            FilterNode nextNode = ((nextLink == null) ? null : nextLink.Node);
             // When nothing lies before or after the nodes, no group is built and null is returned.
-            if (previousNodeObj == null && nodeObj == null)
+            if (previousNode == null && nextNode == null)
             {
                 return null;
             }

@@ -59,8 +59,7 @@ namespace GARRETRA.EG.QueryModel
                 {
                     if (xNode.ChildNodes[i].Name == NODE_TAG)
                     {
-                        QueryFilterNode undstandingNeed = new QueryFilterNode(xNode.ChildNodes[i], qm);
-                        ar.Add(undstandingNeed);
+                        ar.Add(new QueryFilterNode(xNode.ChildNodes[i], qm));
                     }
                 }
 
@@ -68,31 +67,27 @@ namespace GARRETRA.EG.QueryModel
                 // FilterTree.
                 m_Root = FindFilterByID(strID, ar);
 
-                foreach (QueryFilterNode awd in ar)
+                foreach (QueryFilterNode fn in ar)
                 {
                     // A link ID that matches no loaded node sets that link to null.
-                    if ( awd.m_strLeftAndID.Length > 0 )
+                    if ( fn.m_strLeftAndID.Length > 0 )
                     {
-                        QueryFilterNode n2i = FindFilterByID(awd.m_strLeftAndID, ar);
-                        awd.internalLeftAnd = n2i;
+                        fn.internalLeftAnd = FindFilterByID(fn.m_strLeftAndID, ar);
                     }
 
-                    if ( awd.m_strRightAndID.Length > 0 )
+                    if ( fn.m_strRightAndID.Length > 0 )
                     {
-                        QueryFilterNode n2i = FindFilterByID(awd.m_strRightAndID, ar);
-                        awd.internalRightAnd = n2i;
+                        fn.internalRightAnd = FindFilterByID(fn.m_strRightAndID, ar);
                     }
 
-                    if ( awd.m_strOrChildID.Length > 0 )
+                    if ( fn.m_strOrChildID.Length > 0 )
                     {
-                        QueryFilterNode n2i = FindFilterByID(awd.m_strOrChildID, ar);
-                        awd.internalOrChild = n2i;
+                        fn.internalOrChild = FindFilterByID(fn.m_strOrChildID, ar);
                     }
 
-                    if ( awd.m_strOrParentID.Length > 0 )
+                    if ( fn.m_strOrParentID.Length > 0 )
                     {
-                        QueryFilterNode n2i = FindFilterByID(awd.m_strOrParentID, ar);
-                        awd.internalOrParent = n2i;
+                        fn.internalOrParent = FindFilterByID(fn.m_strOrParentID, ar);
                     }
                 }
             }

@@ -24,8 +24,7 @@ namespace GARRETRA.EG.QueryModel
 			m_lstParameters = new ArrayList(nCount);
 			for (int i = 0; i < nCount; i++) 
 			{
-				QueryModelParameter param = new QueryModelParameter(xNode.ChildNodes[i]);
-				m_lstParameters.Add(param);
+				m_lstParameters.Add(new QueryModelParameter(xNode.ChildNodes[i]));
 			}
 		}
 		public int GetParameterItemCount()

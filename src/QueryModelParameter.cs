@@ -157,8 +157,8 @@ namespace GARRETRA.EG.QueryModel
 			get 
 			{
                 string strDefault = m_strPDefault;
-                // With a quote style other than 0, a default of "." (missing) is shown as empty.
-                if (((int)this.ParameterQuoteStyle != 0) && (m_strPDefault == "."))
+                // With a quote style other than string, a default of "." (missing) is shown as empty.
+                if ((this.ParameterQuoteStyle != CSQLPARM_QUOTESTYLES.CSQLPARM_QUOTESTYLE_STRING) && (m_strPDefault == "."))
                     strDefault = string.Empty;
 
 				return strDefault;
@@ -197,7 +197,7 @@ namespace GARRETRA.EG.QueryModel
 			get	{ return m_vtType; }
 		}
 		/// <summary>
-		/// m_bUseDefault is never cleared in the shown code, so this returns the raw default
+		/// m_bUseDefault is never cleared in this class, so this returns the raw default
 		/// without the quote-style adjustment of ParameterDefault.
 		/// </summary>
 		public String ParameterValue

@@ -73,7 +73,7 @@ namespace GARRETRA.EG.QueryModel
         /// </summary>
         public SQLExpression(XmlNode xNode)
         {
-            XmlElement el = (XmlElement)xNode[LHS_TYPE_TAG];
+            XmlElement el = xNode[LHS_TYPE_TAG];
             if (el != null)
             {
                 m_lhsType = (LHS_TYPE)Enum.Parse(typeof(LHS_TYPE), el.InnerText);
@@ -83,7 +83,7 @@ namespace GARRETRA.EG.QueryModel
                 m_lhsType = LHS_TYPE.LHS_UNKNOWN;
             }
 
-            el = (XmlElement)xNode[LHS_DMCOLGROUP_TAG];
+            el = xNode[LHS_DMCOLGROUP_TAG];
             if (el != null)
             {
                 m_lhsColType = (ColumnType)Enum.Parse(typeof(ColumnType), el.InnerText, true);
@@ -93,7 +93,7 @@ namespace GARRETRA.EG.QueryModel
                 m_lhsColType = ColumnType.Character;
             }
 
-            el = (XmlElement)xNode[RHS_TYPE_TAG];
+            el = xNode[RHS_TYPE_TAG];
             if (el != null)
             {
                 m_rhsType = (RHS_TYPE)Enum.Parse(typeof(RHS_TYPE), el.InnerText);
@@ -103,7 +103,7 @@ namespace GARRETRA.EG.QueryModel
                 m_rhsType = RHS_TYPE.RHS_UNKNOWN;
             }
 
-            el = (XmlElement)xNode[RHS_DMCOLGROUP_TAG];
+            el = xNode[RHS_DMCOLGROUP_TAG];
             if (el != null)
             {
                 m_rhsColType = (ColumnType)Enum.Parse(typeof(ColumnType), el.InnerText, true);
@@ -113,7 +113,7 @@ namespace GARRETRA.EG.QueryModel
                 m_rhsColType = ColumnType.Character;
             }
 
-            el = (XmlElement)xNode[OP_TYPE_TAG];
+            el = xNode[OP_TYPE_TAG];
             if (el != null)
             {
                 m_opType = (OP_TYPE)Enum.Parse(typeof(OP_TYPE), el.InnerText);
@@ -123,7 +123,7 @@ namespace GARRETRA.EG.QueryModel
                 m_opType = OP_TYPE.OPTYPE_NOTSET;
             }
 
-            el = (XmlElement)xNode[INFORMAT_TAG];
+            el = xNode[INFORMAT_TAG];
             if (el != null)
             {
                 m_strColumnInFormat = el.InnerText;
@@ -133,7 +133,7 @@ namespace GARRETRA.EG.QueryModel
                 m_strColumnInFormat = string.Empty;
             }
 
-            el = (XmlElement)xNode[LHSSTRING_TAG];
+            el = xNode[LHSSTRING_TAG];
             if (el != null)
             {
                 m_strLHSString = el.InnerText;
@@ -143,7 +143,7 @@ namespace GARRETRA.EG.QueryModel
                 m_strLHSString = string.Empty;
             }
 
-            el = (XmlElement)xNode[LHSCALC_TAG];
+            el = xNode[LHSCALC_TAG];
             if (el != null)
             {
                 m_strLHSCalc = el.InnerText;
@@ -153,7 +153,7 @@ namespace GARRETRA.EG.QueryModel
                 m_strLHSCalc = string.Empty;
             }
 
-            el = (XmlElement)xNode[RHSSTRINGONE_TAG];
+            el = xNode[RHSSTRINGONE_TAG];
             if (el != null)
             {
                 m_strRHSStringOne = el.InnerText;
@@ -163,7 +163,7 @@ namespace GARRETRA.EG.QueryModel
                 m_strRHSStringOne = string.Empty;
             }
 
-            el = (XmlElement)xNode[RHSSTRINGTWO_TAG];
+            el = xNode[RHSSTRINGTWO_TAG];
             if (el != null)
             {
                 m_strRHSStringTwo = el.InnerText;
