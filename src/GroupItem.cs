@@ -144,10 +144,10 @@ namespace GARRETRA.EG.QueryModel
                         if (ci != null)
                         {
                             retVal = false;
-                            QMColumnInfo ci1 = newTable.GetColumnInfo(ci.Name);
-                            if (ci1 != null)
+                            QMColumnInfo ciNew = newTable.GetColumnInfo(ci.Name);
+                            if (ciNew != null)
                             {
-                                if (ci1.ColGroup == ci.ColGroup)
+                                if (ciNew.ColGroup == ci.ColGroup)
                                 {
                                     retVal = true;
                                 }
@@ -199,7 +199,7 @@ namespace GARRETRA.EG.QueryModel
             {
                 if (gi.groupType == GroupItem.GroupType.RESULTITEM)
                 {
-                    if (gi.Base == (object)ri)
+                    if (gi.Base == ri)
                     {
                         if (ri.RIType == ResultItem.ResultItemType.COMPUTED ||
                             ri.RIType == ResultItem.ResultItemType.AGGREGATE)
@@ -358,8 +358,7 @@ namespace GARRETRA.EG.QueryModel
                             if (xGroup != null)
                             {
 
-                                string strID = xGroup.InnerText;
-                                m_Table = qm.GetTable(strID);
+                                m_Table = qm.GetTable(xGroup.InnerText);
                             }
 
                             xGroup = xNode[COLNAME_TAG];

@@ -140,10 +140,9 @@ namespace GARRETRA.EG.QueryModel
             node = xNode[TABLEID_TAG];
             if (node != null)
             {
-                var strID = node.InnerText;
                 // If no table in qm has this ID, m_Table stays null, and SQL then gives an empty
                 // string for a column sort.
-                m_Table = qm.GetTable(strID);
+                m_Table = qm.GetTable(node.InnerText);
             }
             else
             {

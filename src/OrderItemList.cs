@@ -177,8 +177,7 @@ namespace GARRETRA.EG.QueryModel
         public bool IsCalculationUsed(Calculation calc)
         {
             // Always returns false; no order item is checked.
-            var bUsed = false;
-            return bUsed;
+            return false;
         }
 
         public int GetCount()
@@ -210,8 +209,7 @@ namespace GARRETRA.EG.QueryModel
         /// </summary>
         public System.Collections.ArrayList GetOrderItems()
         {
-            var arr = new System.Collections.ArrayList(m_lstOIs);
-            return arr;
+            return new System.Collections.ArrayList(m_lstOIs);
         }
 
         /// <summary>

@@ -312,26 +312,26 @@ namespace GARRETRA.EG.QueryModel
                         qm.AddCalculation(m_Calc);
                         bool bDistinct = false;
                         string strInnerExp = string.Empty;
-                        QMColumnInfo ColumnInfo = null;
+                        QMColumnInfo colInfo = null;
                         // This overwrites m_Table with the table found in the expression, or null
                         // when none matches.
-                        string strAgg = GetAggregateInfo(qm, SQExp.SQLXLHSString, out m_Table, out ColumnInfo, out strInnerExp, out bDistinct);
+                        string strAgg = GetAggregateInfo(qm, SQExp.SQLXLHSString, out m_Table, out colInfo, out strInnerExp, out bDistinct);
                         if ((strAgg != null) && (strAgg.Length > 0))
                         {
-                            if (ColumnInfo != null)
+                            if (colInfo != null)
                             {
-                                m_Calc.MakeAggregate(m_Table, ColumnInfo.Name);
+                                m_Calc.MakeAggregate(m_Table, colInfo.Name);
                                 if (string.IsNullOrEmpty(m_Calc.Format))
                                 {
-                                    if (ColumnInfo != null)
+                                    if (colInfo != null)
                                     {
-                                        if (!ColumnInfo.Format.IsEmpty)
+                                        if (!colInfo.Format.IsEmpty)
                                         {
-                                            m_Calc.Format = ColumnInfo.Format.ToString();
+                                            m_Calc.Format = colInfo.Format.ToString();
                                         }
                                         else
                                         {
-                                            m_Calc.Format = ColumnInfo.OtherFormatName;
+                                            m_Calc.Format = colInfo.OtherFormatName;
                                         }
                                     }
                                 }
@@ -340,14 +340,14 @@ namespace GARRETRA.EG.QueryModel
                                 // fallback only holds briefly; with auto formats off it becomes
                                 // empty.
                                 if (AutoApplySummaryFormats)
-                                    m_Calc.Format = GetFormatForAggregateFunction(strAgg, ColumnInfo.FormatType);
+                                    m_Calc.Format = GetFormatForAggregateFunction(strAgg, colInfo.FormatType);
                                 else
                                     m_Calc.Format = string.Empty;
-                                m_strBaseCol = ColumnInfo.Name;
+                                m_strBaseCol = colInfo.Name;
                                 // The distinct flag is kept in the function text, for example "SUM
                                 // DISTINCT", which GetFormatForAggregateFunction also recognises.
                                 SQExp.SQLXLHSString = (bDistinct) ? (strAgg + " DISTINCT") : strAgg;
-                                SQExp.SetSQLXRHSType(RHS_TYPE.RHS_COLUMN, ColumnInfo.ColGroup);
+                                SQExp.SetSQLXRHSType(RHS_TYPE.RHS_COLUMN, colInfo.ColGroup);
                                 SQExp.RightHandSideStringOne = strInnerExp;
                             }
                         }
@@ -691,15 +691,15 @@ namespace GARRETRA.EG.QueryModel
                     {
                         // A base column is taken from the right side after the first dot, so
                         // "t.price" gives "price".
-                        string strLeft = expression.RightHandSideStringOne;
-                        int nDot = strLeft.IndexOf(".");
+                        string strRight = expression.RightHandSideStringOne;
+                        int nDot = strRight.IndexOf(".");
                         if (nDot >= 0)
                         {
-                            m_strBaseCol = strLeft.Substring(nDot + 1);
+                            m_strBaseCol = strRight.Substring(nDot + 1);
                         }
                         else
                         {
-                            m_strBaseCol = strLeft;
+                            m_strBaseCol = strRight;
                         }
                     }
                     if (ColumnInfo != null)
@@ -788,18 +788,18 @@ namespace GARRETRA.EG.QueryModel
         {
             get
             {
-                string s = m_strAlias;
+                string strAlias = m_strAlias;
 
                 // The alias may be set at the calc and not at the RI.
                 if (this.m_Calc != null)
                 {
                     if (string.IsNullOrEmpty(this.m_strAlias))
                     {
-                        s = this.m_Calc.Alias;
+                        strAlias = this.m_Calc.Alias;
                     }
                 }
 
-                return s;
+                return strAlias;
             }
             set
             {
