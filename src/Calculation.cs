@@ -327,15 +327,15 @@ namespace GARRETRA.EG.QueryModel
             // else value is used only when there is no expression.
             if (this.SqlExpression != null)
             {
-                // make sure the right hand side string isn't null
-                string sRHS = this.SqlExpression.SQLXLHSString;
+                // make sure the left hand side string isn't null
+                string sLHS = this.SqlExpression.SQLXLHSString;
 
-                if (sRHS != null)
+                if (sLHS != null)
                 {
-                    this.SqlExpression.SQLXLHSString = sRHS.Replace(replace, with);
+                    this.SqlExpression.SQLXLHSString = sLHS.Replace(replace, with);
                     // Reports whether the text actually changed. A Replace that finds no match
                     // returns false.
-                    ret = !String.Equals(sRHS, this.SqlExpression.SQLXLHSString, StringComparison.InvariantCulture);
+                    ret = !String.Equals(sLHS, this.SqlExpression.SQLXLHSString, StringComparison.InvariantCulture);
                 }
             }
             else if (this.Replacement != null)
@@ -360,16 +360,16 @@ namespace GARRETRA.EG.QueryModel
                 string oldColumn = m_strBaseName;
                 m_Table = table;
                 m_strBaseName = column;
-                string lhs = string.Empty;
+                string rhs = string.Empty;
                 
                 if (this.SqlExpression != null)
                 {
-                    lhs = this.SqlExpression.RightHandSideStringOne;
-                    if (lhs != null)
+                    rhs = this.SqlExpression.RightHandSideStringOne;
+                    if (rhs != null)
                     {
                         // Replace is a plain substring replace, so the old column name also
                         // matches inside longer names in the text.
-                        this.SqlExpression.RightHandSideStringOne = lhs.Replace(oldColumn, column);
+                        this.SqlExpression.RightHandSideStringOne = rhs.Replace(oldColumn, column);
 
                     }
                 }
@@ -1246,21 +1246,21 @@ namespace GARRETRA.EG.QueryModel
                                     int greaterThanPos = UtilityFunctions.FindNoCaseOutsideQuotes(sql, ">=", start);
                                     int equalPos = UtilityFunctions.FindNoCaseOutsideQuotes(sql, "=", start);
 
-                                    string columnName = null;
+                                    string whenValue = null;
                                     string greaterThanValue = null;
-                                    string elseValue = null;
+                                    string thenValue = null;
 
                                     //split on whatever characters I found
                                     if (lessThanPos > 0 && lessThanPos < offset)
                                     {
                                         //range value
                                         bRangeValue = true;
-                                        columnName = rsql.Substring(start, lessThanPos - start).Trim();
+                                        whenValue = rsql.Substring(start, lessThanPos - start).Trim();
 
                                         //skip past '<='
                                         lessThanPos += 2;
                                         // "lo <= var AND var <= hi" form. The text before the
-                                        // first "<=" becomes the lower value (columnName), and the
+                                        // first "<=" becomes the lower value (whenValue), and the
                                         // text after the second "<=" becomes the upper value.
                                         int andPos = UtilityFunctions.FindNoCaseOutsideQuotes(sql, " AND ", lessThanPos);
 
@@ -1309,7 +1309,7 @@ namespace GARRETRA.EG.QueryModel
                                         bRangeValue = true;
 
                                         // "value >= var" form. Only the one bound is kept
-                                        // (columnName stays null), and it is passed as the second
+                                        // (whenValue stays null), and it is passed as the second
                                         // argument of the range Replacement.
                                         greaterThanValue = rsql.Substring(start, greaterThanPos - start).Trim();
 
@@ -1326,7 +1326,7 @@ namespace GARRETRA.EG.QueryModel
                                     {
                                         // "value = var" form. The text left of "=" is the value
                                         // that gets replaced.
-                                        columnName = rsql.Substring(start, equalPos - start).Trim();
+                                        whenValue = rsql.Substring(start, equalPos - start).Trim();
 
                                         //if the name has been found, then we will just assume all the rest of the conditions
                                         //are on the same 'column' and not bother to re-evaluate the splittage.
@@ -1359,7 +1359,7 @@ namespace GARRETRA.EG.QueryModel
                                             if (start > 0)
                                             {
                                                 //so more when-thens to come
-                                                elseValue = rsql.Substring(offset, start - offset).Trim();
+                                                thenValue = rsql.Substring(offset, start - offset).Trim();
                                             }
                                             else
                                             {
@@ -1371,7 +1371,7 @@ namespace GARRETRA.EG.QueryModel
 
                                                 if (elsePos > 0)
                                                 {
-                                                    elseValue = rsql.Substring(offset, elsePos - offset).Trim();
+                                                    thenValue = rsql.Substring(offset, elsePos - offset).Trim();
 
                                                     //skip past " ELSE "
                                                     elsePos += 6;
@@ -1379,7 +1379,7 @@ namespace GARRETRA.EG.QueryModel
                                                 }
                                                 else
                                                 {
-                                                    elseValue = rsql.Substring(offset, endPos - offset).Trim();
+                                                    thenValue = rsql.Substring(offset, endPos - offset).Trim();
                                                 }
                                             }
                                         }
@@ -1395,22 +1395,22 @@ namespace GARRETRA.EG.QueryModel
                                         {
                                             // The quoted flag is never reset. One quoted THEN
                                             // value marks the whole replacement as quoted.
-                                            if (elseValue.StartsWith("\'") && elseValue.EndsWith("\'"))
+                                            if (thenValue.StartsWith("\'") && thenValue.EndsWith("\'"))
                                             {
                                                 bQuoted = true;
                                             }
 
-                                            if (elseValue.StartsWith("\"") && elseValue.EndsWith("\""))
+                                            if (thenValue.StartsWith("\"") && thenValue.EndsWith("\""))
                                             {
                                                 bQuoted = true;
                                             }
 
                                             //now some extra nicities are to be dealt with, which is mainly taking the quotes off the text string
-                                            elseValue = elseValue.Trim('\'', '"', ' ');
+                                            thenValue = thenValue.Trim('\'', '"', ' ');
 
-                                            //columnName can be null
-                                            if (columnName != null)
-                                                columnName = columnName.Trim('\'', '"', ' ');
+                                            //whenValue can be null
+                                            if (whenValue != null)
+                                                whenValue = whenValue.Trim('\'', '"', ' ');
 
                                             if (bRangeValue)
                                             {
@@ -1418,14 +1418,12 @@ namespace GARRETRA.EG.QueryModel
                                                     greaterThanValue = greaterThanValue.Trim('\'', '"', ' ');
 
                                                 //finally construct my model object to reflect my new insight into the calculation.	
-                                                Replacement repl = new Replacement(columnName, greaterThanValue, elseValue, bQuoted);
-                                                repls.Add(repl);
+                                                repls.Add(new Replacement(whenValue, greaterThanValue, thenValue, bQuoted));
                                             }
                                             else
                                             {
                                                 //finally construct my model object to reflect my new insight into the calculation.	
-                                                Replacement repl = new Replacement(columnName, elseValue, bQuoted);
-                                                repls.Add(repl);
+                                                repls.Add(new Replacement(whenValue, thenValue, bQuoted));
 
                                             }
                                         }
@@ -1512,11 +1510,10 @@ namespace GARRETRA.EG.QueryModel
                                     while (start != -1)
                                     {
                                         //get the contents of the format
-                                        int iLen = offset - start;
                                         // The WHEN text is taken untrimmed and used as the key.
                                         // Here offset + 6 steps over " THEN "; start + 6 later
                                         // steps over " WHEN ".
-                                        string format = rsql.Substring(start, iLen);
+                                        string format = rsql.Substring(start, offset - start);
 
                                         //get ready for the value
                                         string value = null;
@@ -1636,8 +1633,7 @@ namespace GARRETRA.EG.QueryModel
                                                     }
                                                 }
 
-                                                Replacement repl = new Replacement(displayFormat, value, bQuoted);
-                                                repls.Add(repl);
+                                                repls.Add(new Replacement(displayFormat, value, bQuoted));
                                             }
 
                                             QueryReplacement qr = new QueryReplacement(bQuoted);

@@ -66,8 +66,7 @@ namespace GARRETRA.EG.QueryModel
                 m_arReplacements.Clear();
                 foreach (Replacement r in qp.m_arReplacements)
                 {
-                    Replacement newR = new Replacement(r);
-                    m_arReplacements.Add(newR);
+                    m_arReplacements.Add(new Replacement(r));
                 }
             }
 
@@ -85,8 +84,7 @@ namespace GARRETRA.EG.QueryModel
                 m_arReplacements.Clear();
                 foreach (Replacement r in qp.m_arReplacements)
                 {
-                    Replacement newR = new Replacement(r);
-                    m_arReplacements.Add(newR);
+                    m_arReplacements.Add(new Replacement(r));
                 }
             }
 
@@ -169,8 +167,7 @@ namespace GARRETRA.EG.QueryModel
             sb.Append("CASE ");
 
             // Replacements returns a copy, so the loop sees a snapshot of the list.
-            ArrayList arList = Replacements;
-            foreach (Replacement r in arList)
+            foreach (Replacement r in Replacements)
             {
                 string replacewith = r.ReplaceWith;
                 if (r.QuoteReplaceWith)
@@ -304,12 +301,12 @@ namespace GARRETRA.EG.QueryModel
                     sb.AppendFormat("   ELSE {0}", strLibRef);
                     break;
                 case ElseType.ThisValue:
-                    string tmp = ElseValue;
+                    string strElseValue = ElseValue;
                     if (QuoteElseValue)
-                        tmp = UtilityFunctions.QuoteString(ElseValue, '\'');
+                        strElseValue = UtilityFunctions.QuoteString(ElseValue, '\'');
 
                     sb.AppendLine();
-                    sb.AppendFormat("   ELSE {0}", tmp);
+                    sb.AppendFormat("   ELSE {0}", strElseValue);
                     break;
             }
 
