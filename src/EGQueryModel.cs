@@ -941,9 +941,7 @@ namespace GARRETRA.EG.QueryModel
 
         private bool CalcNameIsDefault(string name, Calculation calc)
         {
-            bool bIs = false;
-
-            return bIs;
+            return false;
         }
 
         /// <summary>
@@ -1156,9 +1154,7 @@ namespace GARRETRA.EG.QueryModel
 		internal ResultItem CalculationResultItem(Calculation calc)
 		{
 			// Null when no result item uses the calculation.
-			ResultItem item = m_resultItemList.GetResultItemByCalculation(calc);
-
-			return item;
+			return m_resultItemList.GetResultItemByCalculation(calc);
 		}
 		#endregion
 		#region Filter Code
@@ -1491,19 +1487,19 @@ namespace GARRETRA.EG.QueryModel
 		/// </summary>
 		private bool IsAliasReserved(String alias)
 		{
-			bool flag = false;
+			bool bIsReserved = false;
 			alias = alias.ToUpper();
 
 			foreach (string v in Enum.GetNames(typeof(QM_RESERVED_ALIAS_NAMES)))
 			{
 				if (v == alias)
 				{
-					flag = true;
+					bIsReserved = true;
 					break;
 				}
 			}
 
-			return flag;
+			return bIsReserved;
 		}
 		#region Filtre Code
 
@@ -1597,11 +1593,11 @@ namespace GARRETRA.EG.QueryModel
 					name = name.Substring(1);
 				}
 
-				List<ParameterWrapper> list2 = list.ParametersCollection;
+				List<ParameterWrapper> parameters = list.ParametersCollection;
 
-				if (list2 != null && list2.Count > 0)
+				if (parameters != null && parameters.Count > 0)
 				{
-					foreach (ParameterWrapper wrap in list2)
+					foreach (ParameterWrapper wrap in parameters)
 					{
 						if (String.Compare(wrap.Name, name, true) == 0)
 						{									
@@ -2780,12 +2776,12 @@ namespace GARRETRA.EG.QueryModel
 
 			if (!string.IsNullOrEmpty(strCodeIn))
 			{
-				int strTokenLength = strToken.Length;
+				int nTokenLength = strToken.Length;
 
 				string strLeadingSpaces = string.Empty;
 				string strExtraIndent = bInverseIndent ? "   " : string.Empty;
 
-				for (int i = 0; i < strTokenLength; i++)
+				for (int i = 0; i < nTokenLength; i++)
 				{
 					strLeadingSpaces += " ";
 				}
@@ -2855,7 +2851,7 @@ namespace GARRETRA.EG.QueryModel
 		/// </summary>
 		internal object GetGroupItemBase(SQLExpression sql)
 		{
-			object o = null;
+			object itemBase = null;
 
 			// if this is not a column name, look for a calculation that's expression 
 			// is the same as this object
@@ -2873,7 +2869,7 @@ namespace GARRETRA.EG.QueryModel
 					}
 					else
 					{
-						o = r;
+						itemBase = r;
 						break;
 					}
 				}
@@ -2881,7 +2877,7 @@ namespace GARRETRA.EG.QueryModel
 						 !bLookForCalculation &&
 						 sql.SQLXLHSString == r.InputName)
 				{
-					o = r;
+					itemBase = r;
 					break;
 				}
 			}
@@ -2890,7 +2886,7 @@ namespace GARRETRA.EG.QueryModel
 			// may have not auto-added them to the result set, look for all possible
 			// objects that we made need to group by.
 
-			if (o == null)
+			if (itemBase == null)
 			{
 				ArrayList arInputItems = GetAllInputItems();
 
@@ -2899,31 +2895,30 @@ namespace GARRETRA.EG.QueryModel
 					Calculation calc = inputItem as Calculation;
 					if (calc != null && calc.SqlExpression.Equals(sql))
 					{
-						o = calc;
+						itemBase = calc;
 						break;
 					}
 				}
 
-				if (o == null)
+				if (itemBase == null)
 				{
 					foreach (object inputItem in arInputItems)
 					{
-						QMColumnInfo calc = inputItem as QMColumnInfo;
-						if (calc == null)
+						QMColumnInfo ci = inputItem as QMColumnInfo;
+						if (ci == null)
 						{
 							continue;
 						}
-						string n = calc.CodeName;
-						if (n.ToLower() == sql.SQLXLHSString.ToLower())
+						if (ci.CodeName.ToLower() == sql.SQLXLHSString.ToLower())
 						{
-							o = calc;
+							itemBase = ci;
 							break;
 						}
 					}
 				}
 			}
 
-			return o;
+			return itemBase;
 		}
 
 		/// <summary>
@@ -3574,8 +3569,7 @@ namespace GARRETRA.EG.QueryModel
 		private bool GetUseExplicitPassthrough()
 		{
             // allow must be true if use is true
-			bool bRet = m_bUseExplicitPassthrough && m_bAllowExplicitPassthrough;
-			return bRet;
+			return m_bUseExplicitPassthrough && m_bAllowExplicitPassthrough;
 		}
 
 		/// <summary>
@@ -3677,9 +3671,7 @@ namespace GARRETRA.EG.QueryModel
 			#region Explicit Passthrough
 			if (bExplicitPassthrough)
 			{
-				string strExplicitSelectStatement = GetExplicitSelectStatement(bUseValidGARRETRAName, keepResultsInDatabase);
-
-				strbSelectStatement.Append(strExplicitSelectStatement);
+				strbSelectStatement.Append(GetExplicitSelectStatement(bUseValidGARRETRAName, keepResultsInDatabase));
 
                 // In-database results are wrapped in EXECUTE (...) by GetSubmitString, which adds
                 // its own terminators.
@@ -3778,13 +3770,9 @@ namespace GARRETRA.EG.QueryModel
 			#region Explicit Passthrough
 			if (bExplicitPassthrough)
 			{
-				string strExplicitSelectStatement = GetInnerSelectStatement(bUseValidGARRETRAName, bKeepResultsInDatabase);
+				strbSelectStatement.Append(GetInnerSelectStatement(bUseValidGARRETRAName, bKeepResultsInDatabase));
 
-				strbSelectStatement.Append(strExplicitSelectStatement);
-
-				string retStr = strbSelectStatement.ToString();
-
-				return retStr;
+				return strbSelectStatement.ToString();
 			}
 			#endregion
 
@@ -3983,26 +3971,25 @@ namespace GARRETRA.EG.QueryModel
                 ArrayList alTables = m_tableList.GetTableList();
                 foreach (Table t in alTables)
                 {
-                    string str2 = t.UsingClause;
-                    if (str2 != null && str2.Length > 0)
+                    string strUsing = t.UsingClause;
+                    if (strUsing != null && strUsing.Length > 0)
                     {
-                        string str3 = str2;
                         if (strbUsing.Length > 0)
                         {
                             strbUsing.Append(",");
                         }
-                        strbUsing.Append(str3);
+                        strbUsing.Append(strUsing);
                     }
                 }
             }
 
-            string str4 = strbUsing.ToString();
-            if (str4.Length > 0)
+            string strUsingClause = strbUsing.ToString();
+            if (strUsingClause.Length > 0)
             {
-                str4 = FormatGarretraCode("      USING", str4, MAX_LINELENGTH);
+                strUsingClause = FormatGarretraCode("      USING", strUsingClause, MAX_LINELENGTH);
             }
 
-            return str4;
+            return strUsingClause;
         }
 
         /// <summary>
@@ -4078,13 +4065,12 @@ namespace GARRETRA.EG.QueryModel
                 {
                     if (qminfo.DBOptions != null)
                     {
-                        String str = qminfo.DBOptions;
                         string pattern = "[^ ]+?'[^']*'|[^ ]+?\"[^\"]*\"|[^ ]+";
                         string databaseDriverInformation = string.Empty;
 
                         Regex r = new Regex(pattern);
                         MatchCollection mc = null;
-                        mc = r.Matches(str);
+                        mc = r.Matches(qminfo.DBOptions);
 
                         if (mc.Count > 0)
                         {
@@ -5086,18 +5072,18 @@ namespace GARRETRA.EG.QueryModel
 
         public string GetFilterString(bool bWhere)
         {
-            string str = string.Empty;
+            string strFilter = string.Empty;
 
             if (bWhere)
             {
-                str = m_whereFilterTree.GetWhereExpression(FilterTree.SQLType.ESQL_QUERY, false, UseExplicitPassthrough);
+                strFilter = m_whereFilterTree.GetWhereExpression(FilterTree.SQLType.ESQL_QUERY, false, UseExplicitPassthrough);
             }
             else
             {
-                str = m_havingFilterTree.GetHavingExpression(FilterTree.SQLType.ESQL_QUERY, false, UseExplicitPassthrough);
+                strFilter = m_havingFilterTree.GetHavingExpression(FilterTree.SQLType.ESQL_QUERY, false, UseExplicitPassthrough);
             }
 
-            return str;
+            return strFilter;
         }
 
         public FilterTree HavingTree
@@ -5948,16 +5934,13 @@ namespace GARRETRA.EG.QueryModel
 
                 if (m_strLibraryName.ToUpper() != WORK)
                 {
-                    string libref = DetermineOutputLibref();
-                    outLibRef = libref;
+                    outLibRef = DetermineOutputLibref();
                 }
                 else
                 {
                     Library lib = Library.LibraryFromLibref(m_strServer, WORK);
 
-                    string newLibref = Library.LibrefFromName(m_strServer, lib.Name);
-
-                    outLibRef = newLibref;
+                    outLibRef = Library.LibrefFromName(m_strServer, lib.Name);
                 }
             }
             return outLibRef;
@@ -7164,13 +7147,10 @@ namespace GARRETRA.EG.QueryModel
                             if (AutoGroupComputed)
                             {
                                 // SCR 7235 only add computed columns that are not part of an aggregate
-                                string sttring = res.SQL;
-                                if (!Parser.ContainsAggregate(sttring))
+                                if (!Parser.ContainsAggregate(res.SQL))
                                 {
-                                    Calculation rc = res.calculation;
-
                                     #region Change for SCR 12386
-                                    string newStr = GetCalcSQL(rc.Alias, bUseValidGARRETRAName);
+                                    string newStr = GetCalcSQL(res.calculation.Alias, bUseValidGARRETRAName);
 
                                     if (!columnNameCollection.Contains(newStr))
                                     {
@@ -7197,14 +7177,14 @@ namespace GARRETRA.EG.QueryModel
                         if (c != null)
                         {
                             bCalc = true;
-                            string sttring = c.SQL;
+                            string strCalcSQL = c.SQL;
 
                             // SASSERVER-4131, also look for expressions
                             // that use aggregates
                             newStr = GetCalcSQL(c.Alias, bUseValidGARRETRAName);
 
                             if (c.IsAggregate || 
-                                Parser.ContainsAggregate(sttring))
+                                Parser.ContainsAggregate(strCalcSQL))
                             {
                                 bHasAggregate = true;
                             }
@@ -7403,10 +7383,9 @@ namespace GARRETRA.EG.QueryModel
         {
             if (order != null)
             {
-                OrderItem realOrderItem = order;
-                if (m_orderItemList.IsOrderItemInList(realOrderItem))
+                if (m_orderItemList.IsOrderItemInList(order))
                 {
-                    m_orderItemList.DeleteOrderItem(realOrderItem);
+                    m_orderItemList.DeleteOrderItem(order);
                 }
             }
         }
